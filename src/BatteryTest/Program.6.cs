@@ -104,7 +104,7 @@ namespace BatteryTest
                 // Integer percent of design capacity, truncated. Example: FullChargeCapacity 4200
                 // and DesignCapacity 6000 give 420000 / 6000 = 70, which fails when the limit is
                 // above 70.
-                temp32Buffer = (BatteryInfo[ChargeIndex].FullChargeCapacity * 100) / BatteryInfo[ChargeIndex].DesignCapacity;
+                temp32Buffer = (UInt32)((BatteryInfo[ChargeIndex].FullChargeCapacity * 100) / BatteryInfo[ChargeIndex].DesignCapacity);
 
                 if (temp32Buffer < ChargeTest_FailFullChargeCapacity)
                 {

@@ -484,7 +484,7 @@ namespace BatteryTest
                                 {
                                     WriteDebugLogs("Battery" + j + ": Charged to " + (BatteryData[j].RemainingCapacity * 100 / BatteryInfo[j].FullChargeCapacity) + "% and current is " + BatteryInfo[j].Current + "mA. Health Manager is set in BIOS to 75% ~ 80% Maximize my battery health.");
                                 }
-                                else if (BattHealthOption == BAT_HEALTH_MAN_OPTIONS.BAT_MAX_RUNTIME) /* Maximize My Battery Runtime */
+                                else if (BattHealthOption == BAT_HEALTH_MAN_OPTIONS.BAT_MAX_DUR) /* Maximize My Battery Runtime */
                                 {
                                     WriteDebugLogs("Battery" + j + ": Charged to " + (BatteryData[j].RemainingCapacity * 100 / BatteryInfo[j].FullChargeCapacity) + "% and current is " + BatteryInfo[j].Current + "mA. Health Manager is set in BIOS to 95% ~ 100% Maximize my battery duration.");
                                 }

@@ -18,7 +18,8 @@ namespace BatteryTest
         {
             Failed = -1,
             NotSupported = 0,
-            Supported = 1
+            Supported = 1,
+            Unknown = 2
         };
 
         private enum ChargeControl : byte
@@ -67,6 +68,33 @@ namespace BatteryTest
             ERROR_CALIBRATIONTEST_BATTERY_ALARM = 831028, // Battery Alarm Detected
             ERROR_CALIBRATIONTEST_NORMAL_OPERATION_FAILURE = 831029, // Battery Normal Operation Failure
             ERROR_CALIBRATIONTEST_FORCED_DISCHARGE_FAILURE = 831030, // Battery Forced Discharge Failure
+            ERROR_CHARGE_TEST_LIMIT_EXCEED = 831031, // Battery reached the charge test limit
+            ERROR_CHARGE_CONTROL_FAILED = 831032, // Forced charge could not be set for the battery
+        }
+
+        /// <summary>
+        /// Results of the battery reads and charge-state changes. ErrorSuccess and TEST_PASSED
+        /// equal enReturnCode.e_OK; 96 marks a slot with no battery.
+        /// </summary>
+        private enum ErrorCode
+        {
+            ErrorSuccess = 0,
+            TEST_PASSED = 0,
+            ErrorBatteryNotPresent = 96,
+            ErrorBatteryNoInfo = 97,
+            ErrorBatteryBusy = 98,
+            ErrorBatteryNotCommunicating = 99
+        }
+
+        /// <summary>
+        /// Charge-control indexes: the batteries, and 99 for the AC side.
+        /// </summary>
+        private static class BatteryIndex
+        {
+            public const byte BOTH = 0;
+            public const byte INTERNAL = 1;
+            public const byte EXTERNAL = 2;
+            public const byte PLATFORM = 99;
         }
 
         private enum enReturnCode
