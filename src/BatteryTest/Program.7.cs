@@ -798,7 +798,7 @@ namespace BatteryTest
                 {
                     BattLowTemp[i] = false;
                 }
-                ManagementObjectSearcher theSearch = new ManagementObjectSearcher("root\\IXVEVO\\InstrumentedBIOS", "SELECT * FROM HP_BIOSSetting where Name='Batt_LTemp'");
+                ManagementObjectSearcher theSearch = new ManagementObjectSearcher("root\\HP\\InstrumentedBIOS", "SELECT * FROM HP_BIOSSetting where Name='Batt_LTemp'");
                 foreach (ManagementObject result in theSearch.Get())
                 {
                     PropertyDataCollection SettingProperties = result.Properties;
@@ -857,7 +857,7 @@ namespace BatteryTest
 
             try
             {
-                ManagementObjectSearcher theSearch = new ManagementObjectSearcher("root\\IXVEVO\\InstrumentedBIOS", "SELECT * FROM HP_BIOSSetting where Name='Battery Care Function'");
+                ManagementObjectSearcher theSearch = new ManagementObjectSearcher("root\\HP\\InstrumentedBIOS", "SELECT * FROM HP_BIOSSetting where Name='Battery Care Function'");
 
                 foreach (ManagementObject result in theSearch.Get())
                 {

@@ -276,7 +276,7 @@ namespace BatteryTest
         /// <summary>
         /// Used by various battery test functions to control target battery
         /// </summary>
-        private XmlDocument[] TestBatteryXmlData = new XmlDocument[2];
+        private XmlDocument[] TestBatteryXmlData = new XmlDocument[3];
 
         bool ChargeTest_Init = true;
         // Forced Discharge/Normal Timing Control

@@ -724,15 +724,13 @@ namespace BatteryTest
                 cert2.Import(data2);
                 string CompanyNamePattern = "CN=";
                 string SubjectNameString = cert2.Subject.ToString();
-                // Subject.ToString() is the full distinguished name. Only the 7 characters after
-                // the first "CN=" are kept, and Substring throws if fewer remain, which lands in
-                // the catch block.
+                // Subject.ToString() is the full distinguished name. As many characters as the
+                // company name has are kept after the first "CN=", and Substring throws if fewer
+                // remain, which lands in the catch block.
                 int CompanyNameIndex = SubjectNameString.IndexOf(CompanyNamePattern);
                 if (CompanyNameIndex != -1)
                 {
-                    // The result is at most 7 characters, but the string it is compared with below
-                    // is longer, so Equals cannot be true for any certificate.
-                    CompanyName = SubjectNameString.Substring(CompanyNameIndex + 3, 7);
+                    CompanyName = SubjectNameString.Substring(CompanyNameIndex + 3, "IXVEVO Inc.".Length);
                 }
                 // cert2 is created above and never reassigned, so it is never null and the else
                 // branch cannot run. An unsigned file shows up through the catch block instead.

@@ -155,9 +155,9 @@ namespace IXVEVO.BRCU
                 }
 
                 // If both folders hold the DLL, this first one wins.
-                if (File.Exists(fileLocation + @"\IXVEVO\Shared\Net4.5\Interop.hputilsLib.dll"))
+                if (File.Exists(fileLocation + @"\HP\Shared\Net4.5\Interop.hputilsLib.dll"))
                 {
-                    fileLocation = fileLocation + @"\IXVEVO\Shared\Net4.5\Interop.hputilsLib.dll";
+                    fileLocation = fileLocation + @"\HP\Shared\Net4.5\Interop.hputilsLib.dll";
                 }
                 else if (File.Exists(fileLocation + @"\MellaDor\Shared\Net4.5\Interop.hputilsLib.dll"))
                 {
