@@ -1,8 +1,6 @@
 using System.Reflection;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace BatteryTest.Tests
 {
     public class StartTests
@@ -10,8 +8,12 @@ namespace BatteryTest.Tests
         [Fact]
         public void MainStopsAtTheSupportDllSignatureCheck()
         {
-            MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            Assert.Equal(1, main.Invoke(null, new object[] { new string[0] }));
+            using (Driver driver = new Driver())
+            {
+                MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+                Assert.Equal(1, main.Invoke(null, new object[] { new string[0] }));
+                Assert.Contains("One or more support DLL is not signed.", driver.Log);
+            }
         }
     }
 }
