@@ -86,16 +86,18 @@ namespace RecallService
                 }
                 using (HttpListenerResponse response = context.Response)
                 {
-                    response.StatusCode = Answer(context.Request, response);
+                    response.StatusCode = 400;
+                    Answer(context.Request, response);
                 }
             }
         }
 
-        private int Answer(HttpListenerRequest request, HttpListenerResponse response)
+        private void Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
             if (request.HttpMethod != "POST")
             {
-                return 405;
+                response.StatusCode = 405;
+                return;
             }
             StatusRequest status;
             try
@@ -104,11 +106,11 @@ namespace RecallService
             }
             catch (SerializationException)
             {
-                return 400;
+                return;
             }
             if (status == null || status.Batteries == null)
             {
-                return 400;
+                return;
             }
 
             XElement[] programs = XDocument.Load(dataFile).Root.Elements("Battery").ToArray();
@@ -129,9 +131,9 @@ namespace RecallService
                 };
             }).ToArray();
 
+            response.StatusCode = 200;
             response.ContentType = "application/json";
             new DataContractJsonSerializer(typeof(StatusReply), Settings).WriteObject(response.OutputStream, reply);
-            return 200;
         }
 
         public static int Main(string[] args)
