@@ -49,7 +49,7 @@ namespace BatteryTest.Tests
                 driver.ReadBatteries(true);
                 SystemInfo recall = new SystemInfo();
                 recall.PrimaryBattery.RecallState = RecallStateEnum.NoRecall;
-                recall.SecondaryBattery.RecallState = RecallStateEnum.Recalled - 1;
+                recall.SecondaryBattery.RecallState = RecallStateEnum.NoRecall;
 
                 Assert.False(RunStateTest(driver, recall));
 
