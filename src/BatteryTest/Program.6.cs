@@ -377,6 +377,13 @@ namespace BatteryTest
                             //Keep Discharging until its less than UpperParkValue
                             while (PercentComplete > ChargeTest_UpperParkValue)
                             {
+                                //Force Discharging
+                                if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                                {
+                                    HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_DISCHARGE_FAILURE);
+                                    return (false);
+                                }
+
                                 VisionControlFileCheck(false, CycleCount);
 
                                 //Check for Battery Alarms

@@ -1,14 +1,16 @@
 // Stand-in for the maker's CASL battery interface (Interop.hputilsLib.dll), a device that can't
 // be had here. It answers the names BatteryTest uses through Get, Set and Execute, for batteries
 // described in a data file laid out like a -test= file (casl-data.xml beside this assembly, or
-// the file named by the CASL_STANDIN_DATA environment variable). A battery follows its charge
-// state: each Battery.Info read under forced charge raises RemainingCapacity by the data's
-// CapacityStep, under forced discharge (or in normal state with the AC side disabled) lowers it,
+// the file named by the CASL_STANDIN_DATA environment variable). A battery's charge follows the
+// time it spends in a state: on every Get, Set and Execute, RemainingCapacity moves by the data's
+// CapacityRate (mAh per second) times the seconds since it was last brought up to date, up under
+// forced charge, down under forced discharge (or in normal state with the AC side disabled),
 // between 0 and LastFullChargeCapacity.
 // Failures are thrown as COM errors whose HRESULT is 0x80000000 | the CASL return code.
 // State is shared by all instances, and starts over when the data file changes.
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Xml;
@@ -35,13 +37,16 @@ namespace hputilsLib
         private static byte[] ChargeState;
         private static byte AcState;
         private static uint SmartAdapterStatus;
-        private static ushort CapacityStep;
+        private static double CapacityRate;
+        private static double[] Capacity;
+        private static DateTime[] Updated;
 
         public void Get(string bstrCommandName, out object pVarOut)
         {
             lock (Sync)
             {
                 Load();
+                Advance();
                 switch (bstrCommandName)
                 {
                     case "Casl.Version":
@@ -76,6 +81,7 @@ namespace hputilsLib
             lock (Sync)
             {
                 Load();
+                Advance();
                 if (bstrCommandName != "Diags.BatteryChargeControlOverride" && bstrCommandName != "Diags.BatteryChargeControl")
                 {
                     throw Failure(e_NOT_SUPPORTED, bstrCommandName);
@@ -106,6 +112,7 @@ namespace hputilsLib
             lock (Sync)
             {
                 Load();
+                Advance();
                 if (CommandName != "Battery.Info")
                 {
                     throw Failure(e_NOT_SUPPORTED, CommandName);
@@ -120,20 +127,35 @@ namespace hputilsLib
                     throw Failure(e_BIOS_BATTERY_NOT_PRESENT, CommandName);
                 }
 
-                XmlDocument battery = Batteries[index];
-                XmlNode remaining = battery.GetElementsByTagName("RemainingCapacity")[0];
-                int capacity = Convert.ToInt32(remaining.InnerText);
-                int full = Convert.ToInt32(battery.GetElementsByTagName("LastFullChargeCapacity")[0].InnerText);
-                if (ChargeState[index] == ForcedCharge)
+                pVar = Batteries[index].OuterXml;
+            }
+        }
+
+        /// <summary>
+        /// Moves each battery's RemainingCapacity by CapacityRate for the seconds since its last
+        /// update, in the charge state it has held since then.
+        /// </summary>
+        private static void Advance()
+        {
+            DateTime now = DateTime.UtcNow;
+            for (int i = 0; i < Batteries.Length; i++)
+            {
+                if (Batteries[i] == null)
                 {
-                    capacity = Math.Min(capacity + CapacityStep, full);
+                    continue;
                 }
-                else if (ChargeState[index] == ForcedDischarge || (ChargeState[index] == Normal && AcState == ForcedDischarge))
+                double change = CapacityRate * (now - Updated[i]).TotalSeconds;
+                int full = Convert.ToInt32(Batteries[i].GetElementsByTagName("LastFullChargeCapacity")[0].InnerText);
+                if (ChargeState[i] == ForcedCharge)
                 {
-                    capacity = Math.Max(capacity - CapacityStep, 0);
+                    Capacity[i] = Math.Min(Capacity[i] + change, full);
                 }
-                remaining.InnerText = capacity.ToString();
-                pVar = battery.OuterXml;
+                else if (ChargeState[i] == ForcedDischarge || (ChargeState[i] == Normal && AcState == ForcedDischarge))
+                {
+                    Capacity[i] = Math.Max(Capacity[i] - change, 0);
+                }
+                Updated[i] = now;
+                Batteries[i].GetElementsByTagName("RemainingCapacity")[0].InnerText = ((int)Capacity[i]).ToString();
             }
         }
 
@@ -161,6 +183,8 @@ namespace hputilsLib
             XmlDocument data = new XmlDocument();
             data.Load(file);
             Batteries = new XmlDocument[3];
+            Capacity = new double[3];
+            Updated = new DateTime[3];
             ChargeState = new byte[] { NotPresent, NotPresent, NotPresent };
             AcState = Normal;
             foreach (XmlElement device in data.GetElementsByTagName("device"))
@@ -171,10 +195,12 @@ namespace hputilsLib
                     Batteries[index] = new XmlDocument();
                     Batteries[index].LoadXml(device.InnerXml);
                     ChargeState[index] = Normal;
+                    Capacity[index] = Convert.ToDouble(Batteries[index].GetElementsByTagName("RemainingCapacity")[0].InnerText, CultureInfo.InvariantCulture);
+                    Updated[index] = DateTime.UtcNow;
                 }
             }
             SmartAdapterStatus = Convert.ToUInt32(data.GetElementsByTagName("SmartAdapterStatus")[0].InnerText);
-            CapacityStep = Convert.ToUInt16(data.GetElementsByTagName("CapacityStep")[0].InnerText);
+            CapacityRate = Convert.ToDouble(data.GetElementsByTagName("CapacityRate")[0].InnerText, CultureInfo.InvariantCulture);
             LoadedFile = file;
             LoadedTime = File.GetLastWriteTimeUtc(file);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Xunit;
 
@@ -24,13 +25,14 @@ namespace BatteryTest.Tests
         }
 
         [Fact]
-        public void ChargeTestChargesOneCycleAndParks()
+        public void ChargeTestWithDefaultLevelsChargesDrainsAndParks()
         {
             using (Driver driver = new Driver())
             {
                 // Under MONO_IOMAP, C:\BatteryCharge.log is C:/BatteryCharge.log in the working directory.
                 Directory.CreateDirectory(Path.Combine(driver.Dir, "C:"));
-                driver.Options("-subtest=chargetest", "-cycles=1", "-upperchargelevel=90", "-fullchargereset=93", "-upperparklevel=100");
+                driver.Edit("casl-data.xml", doc => doc.Root.Element("CapacityRate").Value = "150");
+                driver.Options("-subtest=chargetest");
                 driver.LoadCasl();
                 driver.ReadBatteries(true);
 
@@ -42,7 +44,8 @@ namespace BatteryTest.Tests
                 Assert.Equal(3u, Convert.ToUInt32(state[2]));
                 string chargeLog = File.ReadAllText(Path.Combine(driver.Dir, "C:", "BatteryCharge.log"));
                 Assert.Contains("<TestState>ChargingState</TestState>", chargeLog);
-                Assert.Contains("<ChargeLevel>100</ChargeLevel>", chargeLog);
+                Assert.Contains("<TestState>DischargingState</TestState>", chargeLog);
+                Assert.Contains("<TestState>ParkingState</TestState>", chargeLog);
             }
         }
 
@@ -61,11 +64,16 @@ namespace BatteryTest.Tests
         }
 
         [Fact]
-        public void CalibrationOfAType1BatteryChargesDischargesAndPasses()
+        public void CalibrationOfAFullType1BatteryDischargesAndPasses()
         {
             using (Driver driver = new Driver())
             {
-                driver.Edit("casl-data.xml", doc => doc.Root.Element("CapacityStep").Value = "4000");
+                // The battery starts full: the charge loop reads AC through SystemInformation.PowerStatus, which Mono lacks.
+                driver.Edit("casl-data.xml", doc =>
+                {
+                    doc.Root.Element("CapacityRate").Value = "150";
+                    doc.Descendants().First(e => e.Name.LocalName == "RemainingCapacity").Value = "4000";
+                });
                 driver.Options("-subtest=calibration", "-batteryindex=0");
                 driver.LoadCasl();
                 driver.ReadBatteries(true);
