@@ -39,7 +39,7 @@ namespace hputilsLib
         private static uint SmartAdapterStatus;
         private static double CapacityRate;
         private static double[] Capacity;
-        private static DateTime[] Updated;
+        private static DateTime Updated;
 
         public void Get(string bstrCommandName, out object pVarOut)
         {
@@ -132,19 +132,20 @@ namespace hputilsLib
         }
 
         /// <summary>
-        /// Moves each battery's RemainingCapacity by CapacityRate for the seconds since its last
+        /// Moves each battery's RemainingCapacity by CapacityRate for the seconds since the last
         /// update, in the charge state it has held since then.
         /// </summary>
         private static void Advance()
         {
             DateTime now = DateTime.UtcNow;
+            double change = CapacityRate * (now - Updated).TotalSeconds;
+            Updated = now;
             for (int i = 0; i < Batteries.Length; i++)
             {
                 if (Batteries[i] == null)
                 {
                     continue;
                 }
-                double change = CapacityRate * (now - Updated[i]).TotalSeconds;
                 int full = Convert.ToInt32(Batteries[i].GetElementsByTagName("LastFullChargeCapacity")[0].InnerText);
                 if (ChargeState[i] == ForcedCharge)
                 {
@@ -154,7 +155,6 @@ namespace hputilsLib
                 {
                     Capacity[i] = Math.Max(Capacity[i] - change, 0);
                 }
-                Updated[i] = now;
                 Batteries[i].GetElementsByTagName("RemainingCapacity")[0].InnerText = ((int)Capacity[i]).ToString();
             }
         }
@@ -184,7 +184,7 @@ namespace hputilsLib
             data.Load(file);
             Batteries = new XmlDocument[3];
             Capacity = new double[3];
-            Updated = new DateTime[3];
+            Updated = DateTime.UtcNow;
             ChargeState = new byte[] { NotPresent, NotPresent, NotPresent };
             AcState = Normal;
             foreach (XmlElement device in data.GetElementsByTagName("device"))
@@ -196,7 +196,6 @@ namespace hputilsLib
                     Batteries[index].LoadXml(device.InnerXml);
                     ChargeState[index] = Normal;
                     Capacity[index] = Convert.ToDouble(Batteries[index].GetElementsByTagName("RemainingCapacity")[0].InnerText, CultureInfo.InvariantCulture);
-                    Updated[index] = DateTime.UtcNow;
                 }
             }
             SmartAdapterStatus = Convert.ToUInt32(data.GetElementsByTagName("SmartAdapterStatus")[0].InnerText);
