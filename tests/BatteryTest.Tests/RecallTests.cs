@@ -111,6 +111,7 @@ namespace BatteryTest.Tests
                 Assert.False(scope.ValidateSSLCertificate(null, unlisted, null, SslPolicyErrors.None));
                 Assert.False(scope.ValidateSSLCertificate(null, listed, chain, SslPolicyErrors.RemoteCertificateChainErrors));
                 Assert.False(scope.ValidateSSLCertificate(null, listed, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+                Assert.False(scope.ValidateSSLCertificate(null, listed, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
             }
         }
     }

@@ -62,7 +62,7 @@ namespace IXVEVO.BRCU
             {
                 if (sslPolicyErrors != SslPolicyErrors.None)
                 {
-                    if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+                    if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
                     {
                         if (chain != null && chain.ChainStatus != null)
                         {
