@@ -55,7 +55,7 @@ namespace BatteryTest
                     if (BatteryXMLDirectory.Length > 0)
                     {
                         // The check ignores case, so ".XML" also counts as a file name.
-                        if (BatteryXMLDirectory.ToLower().Contains(".xml"))
+                        if (BatteryXMLDirectory.ToLower().EndsWith(".xml"))
                         {
                             fileName = true;
                             xmlDirectory = BatteryXMLDirectory;

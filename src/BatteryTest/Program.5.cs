@@ -161,9 +161,9 @@ namespace BatteryTest
                     DebugPrint("Update Percentage : " + StatusPercentage.ToString());
                     WriteDebugLogs("Update Percentage : " + StatusPercentage.ToString());
 
-                    // The timeout fires only while capacity is still exactly the starting value.
-                    // Once capacity moves even once, this loop can no longer time out. The elapsed
-                    // time is measured from the moment forced charge began.
+                    // The timeout fires once capacity has not changed for the timeout. The elapsed
+                    // time is measured from the moment forced charge began or the reading last
+                    // changed.
                     if (CurrentBatteryCapacity == InitialBatteryCapacity)
                     {
                         TimeSpan ts = DateTime.Now - dt;
@@ -175,6 +175,11 @@ namespace BatteryTest
                                 goto ErrorExit;
                             }
                         }
+                    }
+                    else
+                    {
+                        InitialBatteryCapacity = CurrentBatteryCapacity;
+                        dt = DateTime.Now;
                     }
 
                     // AC is re-read on every poll because the charge relies on mains power.
@@ -397,8 +402,7 @@ namespace BatteryTest
                             WriteDebugLogs("Update Percentage : " + StatusPercentage.ToString());
                             
                             // This uses the same rule as the first charge loop: the timeout
-                            // applies only while capacity has not changed since this charge phase
-                            // started.
+                            // applies once capacity has not changed for the timeout.
                             if (CurrentBatteryCapacity == InitialBatteryCapacity)
                             {
                                 TimeSpan ts = DateTime.Now - dt;
@@ -410,6 +414,11 @@ namespace BatteryTest
                                         goto ErrorExit;
                                     }
                                 }
+                            }
+                            else
+                            {
+                                InitialBatteryCapacity = CurrentBatteryCapacity;
+                                dt = DateTime.Now;
                             }
                         }
                     }

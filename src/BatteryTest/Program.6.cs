@@ -564,10 +564,10 @@ namespace BatteryTest
             // supplier-based checks.
             PACK_SUPPLIER PackSupplier = PACK_SUPPLIER.PACK_SUPPLIER_MAX;
             // First format: three digits, a dash, then a code character accepted by
-            // isPackSupplierValid, for example "123-4". Manufacturer must be non-null and, for
-            // this check, at least 4 characters long, or Substring throws. The && operators stop
-            // at the first failing test.
-            if ((isdigit(char.Parse(Manufacturer.Substring(0, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(1, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(2, 1))))
+            // isPackSupplierValid, for example "123-4". Manufacturer must be non-null; a string
+            // too short for a format's checks is not that format. The && operators stop at the
+            // first failing test.
+            if ((Manufacturer.Length > 4) && (isdigit(char.Parse(Manufacturer.Substring(0, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(1, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(2, 1))))
                 && (char.Parse(Manufacturer.Substring(3, 1)).Equals('-')) && (isPackSupplierValid(char.Parse(Manufacturer.Substring(4, 1)))))
             {
                 // Unmapped codes, such as '6' or any letter other than A to C, leave the value at
@@ -617,7 +617,7 @@ namespace BatteryTest
                     PackSupplier = PACK_SUPPLIER.PACK_SUPPLIER_SUNWODA;
                 }
             }
-            else if ((isdigit(char.Parse(Manufacturer.Substring(0, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(1, 1)))) && (char.Parse(Manufacturer.Substring(2, 1)).Equals('-'))
+            else if ((Manufacturer.Length > 3) && (isdigit(char.Parse(Manufacturer.Substring(0, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(1, 1)))) && (char.Parse(Manufacturer.Substring(2, 1)).Equals('-'))
                 && (isdigit(char.Parse(Manufacturer.Substring(3, 1)))))
             {
                 // Letter codes cannot occur here because position 3 must be a digit.

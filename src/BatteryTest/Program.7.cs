@@ -581,12 +581,10 @@ namespace BatteryTest
                     return false;
             } // switch ( BatteryData[0].TestResult )
 
+            // On these CPC systems batteries 1 and 2 are not state-tested, so they are not judged.
             if (isPerseusCPC(systemID))
             {
-                if (j == 1 || j == 2)
-                {
-                    return true;
-                }
+                return true;
             }
 
             // Batteries 1 and 2 are checked in turn, and the first failing one decides the error

@@ -645,7 +645,7 @@ namespace BatteryTest
 
                                 try
                                 {
-                                    // A path containing ".xml" is used as the file name itself, so
+                                    // A path ending in ".xml" is used as the file name itself, so
                                     // with more than one battery each later battery overwrites the
                                     // earlier file. Any other non-empty value is treated as a
                                     // folder and gets one file per battery, for example
@@ -654,7 +654,7 @@ namespace BatteryTest
                                     {
                                         if (BT.XMLDirectory.Length != 0)
                                         {
-                                            if (BT.XMLDirectory.ToLower().Contains(".xml"))
+                                            if (BT.XMLDirectory.ToLower().EndsWith(".xml"))
                                             {
                                                 BatteryXmlData[i].Save(BT.XMLDirectory);
                                             }

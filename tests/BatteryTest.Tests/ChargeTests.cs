@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
 using Xunit;
 
 namespace BatteryTest.Tests
@@ -82,6 +85,39 @@ namespace BatteryTest.Tests
                 Assert.Contains("Battery Calibration Type ： 1.", driver.Log);
                 Assert.Contains("Update Percentage : 100", driver.Log);
                 Assert.Contains("Calibration: Battery0Calibration Completed", driver.Log);
+            }
+        }
+
+        [Fact]
+        public async Task CalibrationChargeThatRisesThenStallsTimesOut()
+        {
+            using (Driver driver = new Driver())
+            {
+                driver.Options("-subtest=calibration", "-batteryindex=0", "-debug", "-test=" + driver.Copy("data/batteries.xml"));
+                driver.LoadCasl();
+                driver.ReadBatteries(true);
+                driver["CalibrationTest_ChargeTimeout"] = 20u;
+                // The console shows where the run is without sharing the debug log while it is written.
+                TextWriter console = Console.Out;
+                StringWriter output = new StringWriter();
+                TextWriter shown = TextWriter.Synchronized(output);
+                Console.SetOut(shown);
+                try
+                {
+                    Task<object> run = Task.Run(() => driver.Call("BatteryCalibrationTest", (byte)0, true, driver.BatteryXmlData, driver.BatteryData, driver.BatteryInfo));
+
+                    // The charge rises from 75% once the charge loop has begun, then stalls below full.
+                    SpinWait.SpinUntil(() => { lock (shown) { return output.ToString().Contains("Charging Battery to UpperChargeValue."); } }, 60000);
+                    ((XmlDocument[])driver["TestBatteryXmlData"])[0].GetElementsByTagName("RemainingCapacity")[0].InnerText = "3900";
+
+                    Assert.Same(run, await Task.WhenAny(run, Task.Delay(150000)));
+                    Assert.False((bool)await run);
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                Assert.Contains("Battery Calibration Charge Timeout.", driver.Log);
             }
         }
 

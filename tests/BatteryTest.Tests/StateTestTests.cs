@@ -68,6 +68,23 @@ namespace BatteryTest.Tests
         }
 
         [Fact]
+        public void CpcSystemWithThreeSlotsJudgesOnlyBatteryZero()
+        {
+            using (Driver driver = new Driver())
+            {
+                driver.Edit("wmi-data.xml", doc => doc.Descendants("property").Single(p => (string)p.Attribute("name") == "Product").Value = "8375");
+                driver.Options("-test=" + driver.Copy("data/batteries.xml"), "-log=" + Path.Combine(driver.Dir, "battery.xml"));
+                driver.ReadBatteries(true);
+                driver["SystemBatterySupport"] = 3u;
+                // Main's mark for a battery whose data is invalid; battery 1 is not state-tested here.
+                Driver.SetMember(driver.BatteryData, 1, "TestResult", 0x90u);
+
+                Assert.True(RunStateTest(driver, new SystemInfo()));
+                Assert.Contains("State test is not supported on Battery Index: 2", driver.Log);
+            }
+        }
+
+        [Fact]
         public void CounterfeitLabelFlagsItsSlotAndSkipsEveryVerdict()
         {
             using (Driver driver = new Driver())
@@ -179,6 +196,9 @@ namespace BatteryTest.Tests
         [InlineData("33-9B", "PACK_SUPPLIER_SONY")]
         [InlineData("333-6C", "PACK_SUPPLIER_MAX")]
         [InlineData("333-D1", "PACK_SUPPLIER_MAX")]
+        [InlineData("333-", "PACK_SUPPLIER_MAX")]
+        [InlineData("33-", "PACK_SUPPLIER_MAX")]
+        [InlineData("", "PACK_SUPPLIER_MAX")]
         public void PackSupplierComesFromTheManufacturerCode(string manufacturer, string supplier)
         {
             using (Driver driver = new Driver())
