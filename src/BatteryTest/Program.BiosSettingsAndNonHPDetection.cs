@@ -27,17 +27,17 @@ namespace BatteryTest
             try
             {
                 ManagementObjectCollection oReturnCollection = oSearcher.Get();
-                PropertyDataCollection wmiPropertys;
+                PropertyDataCollection wmiProperties;
 
                 // If several instances are returned, the last non-null Value wins. A single null
                 // Value ends the call with false and leaves the ref value untouched.
                 foreach (ManagementObject oReturn in oReturnCollection)
                 {
-                    wmiPropertys = oReturn.Properties;
-                    if (wmiPropertys["Value"].Value != null)
+                    wmiProperties = oReturn.Properties;
+                    if (wmiProperties["Value"].Value != null)
                     {
                         found = true;
-                        abestring = wmiPropertys["Value"].Value.ToString();
+                        abestring = wmiProperties["Value"].Value.ToString();
                     }
                     else
                     {
@@ -92,11 +92,11 @@ namespace BatteryTest
                 ManagementObjectCollection oReturnCollection2 = oSearcher2.Get();
                 foreach (ManagementObject oReturn in oReturnCollection2)
                 {
-                    PropertyDataCollection wmiPropertys = oReturn.Properties;
-                    if (wmiPropertys["Value"].Value != null)
+                    PropertyDataCollection wmiProperties = oReturn.Properties;
+                    if (wmiProperties["Value"].Value != null)
                     {
                         found = true;
-                        abestring = wmiPropertys["Value"].Value.ToString();
+                        abestring = wmiProperties["Value"].Value.ToString();
                     }
                     else
                     {
@@ -153,15 +153,15 @@ namespace BatteryTest
             try
             {
                 ManagementObjectCollection oReturnCollection = oSearcher.Get();
-                PropertyDataCollection wmiPropertys;
+                PropertyDataCollection wmiProperties;
 
                 foreach (ManagementObject oReturn in oReturnCollection)
                 {
-                    wmiPropertys = oReturn.Properties;
-                    if (wmiPropertys["Value"].Value != null)
+                    wmiProperties = oReturn.Properties;
+                    if (wmiProperties["Value"].Value != null)
                     {
                         found = true;
-                        abestring = wmiPropertys["Value"].Value.ToString();
+                        abestring = wmiProperties["Value"].Value.ToString();
                     }
                     else
                     {
@@ -211,11 +211,11 @@ namespace BatteryTest
                 ManagementObjectCollection oReturnCollection2 = oSearcher2.Get();
                 foreach (ManagementObject oReturn in oReturnCollection2)
                 {
-                    PropertyDataCollection wmiPropertys = oReturn.Properties;
-                    if (wmiPropertys["Value"].Value != null)
+                    PropertyDataCollection wmiProperties = oReturn.Properties;
+                    if (wmiProperties["Value"].Value != null)
                     {
                         found = true;
-                        abestring = wmiPropertys["Value"].Value.ToString();
+                        abestring = wmiProperties["Value"].Value.ToString();
                     }
                     else
                     {
@@ -308,15 +308,15 @@ namespace BatteryTest
             try
             {
                 ManagementObjectCollection oReturnCollection = oSearcher.Get();
-                PropertyDataCollection wmiPropertys;
+                PropertyDataCollection wmiProperties;
 
                 foreach (ManagementObject oReturn in oReturnCollection)
                 {
-                    wmiPropertys = oReturn.Properties;
-                    if (wmiPropertys["Value"].Value != null)
+                    wmiProperties = oReturn.Properties;
+                    if (wmiProperties["Value"].Value != null)
                     {
                         found = true;
-                        serialNumber = wmiPropertys["Value"].Value.ToString();
+                        serialNumber = wmiProperties["Value"].Value.ToString();
                     }
                     else
                     {
@@ -354,15 +354,15 @@ namespace BatteryTest
             try
             {
                 ManagementObjectCollection oReturnCollection = oSearcher.Get();
-                PropertyDataCollection wmiPropertys;
+                PropertyDataCollection wmiProperties;
 
                 foreach (ManagementObject oReturn in oReturnCollection)
                 {
-                    wmiPropertys = oReturn.Properties;
-                    if (wmiPropertys["Value"].Value != null)
+                    wmiProperties = oReturn.Properties;
+                    if (wmiProperties["Value"].Value != null)
                     {
                         found = true;
-                        BatteryHealthManagerString = wmiPropertys["Value"].Value.ToString();
+                        BatteryHealthManagerString = wmiProperties["Value"].Value.ToString();
                     }
                     else
                     {
@@ -548,7 +548,7 @@ namespace BatteryTest
 
         /// <summary>
         /// Returns true if any supported battery has a CTLabel containing one of the two label
-        /// patterns. Each such battery is also marked in HPBatteryCountrefeit.
+        /// patterns. Each such battery is also marked in HPBatteryCounterfeit.
         /// </summary>
         private bool NonHPBatteryDetection(Program BT)
         {
@@ -559,8 +559,8 @@ namespace BatteryTest
             BatteryInfo[] BI = new BatteryInfo[3];
 
             object batteryInfoXml;
-            string CountrefeitBatteryChamberString = "0123456789ABCDE";
-            string CountrefeitBatteryOneString = "20130128A2168-N";
+            string CounterfeitBatteryChamberString = "0123456789ABCDE";
+            string CounterfeitBatteryOneString = "20130128A2168-N";
             bool counterfeit = false;
 
             BT.SystemBatterySupport = BT.GetSupportedBatteryCount();
@@ -568,7 +568,7 @@ namespace BatteryTest
             {
                 // If any battery's info cannot be read, the whole call returns false. This
                 // includes batteries already flagged at earlier indexes, although their
-                // HPBatteryCountrefeit entries stay set.
+                // HPBatteryCounterfeit entries stay set.
                 if (BT.GetBatteryInfo(BatteryIndex, out batteryInfoXml) == 0)
                 {
                     xdoc[BatteryIndex] = new XmlDocument();
@@ -583,10 +583,10 @@ namespace BatteryTest
                 // ParseBatteryData fills BD and BI at BatteryIndex from xdoc. It must run before
                 // CTLabel is read.
                 ParseBatteryData(BatteryIndex, xdoc, BD, BI);
-                if (BD[BatteryIndex].CTLabel.Contains(CountrefeitBatteryChamberString)
-                    || BD[BatteryIndex].CTLabel.Contains(CountrefeitBatteryOneString))
+                if (BD[BatteryIndex].CTLabel.Contains(CounterfeitBatteryChamberString)
+                    || BD[BatteryIndex].CTLabel.Contains(CounterfeitBatteryOneString))
                 {
-                    HPBatteryCountrefeit[BatteryIndex] = true;
+                    HPBatteryCounterfeit[BatteryIndex] = true;
                     counterfeit = true;
                 }
             }

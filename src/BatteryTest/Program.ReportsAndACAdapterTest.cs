@@ -36,13 +36,13 @@ namespace BatteryTest
         /// a failed report never stops the test. One &lt;result&gt; element is written per battery
         /// slot, and each holds coded "r", "p" and "v" entries.
         /// </summary>
-        private void GenerateXmlLogFile(ushort BatteryCount, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, DateTime TestStartTime, DateTime TestCompleted, bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, bool[] HPBatteryCountrefeit, BAT_HEALTH_MAN_OPTIONS BatteryHealthManager, int BatteryCare, IXVEVO.BRCU.SystemInfo sysInfoForBattRecall)
+        private void GenerateXmlLogFile(ushort BatteryCount, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, DateTime TestStartTime, DateTime TestCompleted, bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, bool[] HPBatteryCounterfeit, BAT_HEALTH_MAN_OPTIONS BatteryHealthManager, int BatteryCare, IXVEVO.BRCU.SystemInfo sysInfoForBattRecall)
         {
             int BatteryHealthManagerValue = (int)BatteryHealthManager;
             byte i;
             string xmlDirectory;
             string SysID;
-            bool fileName = false;
+            bool isFileName = false;
             SysID = GetSystemID();
 
             try
@@ -57,7 +57,7 @@ namespace BatteryTest
                         // The check ignores case, so ".XML" also counts as a file name.
                         if (BatteryXMLDirectory.ToLower().EndsWith(".xml"))
                         {
-                            fileName = true;
+                            isFileName = true;
                             xmlDirectory = BatteryXMLDirectory;
                         }
                         else
@@ -88,7 +88,7 @@ namespace BatteryTest
                 settings.Indent = true;
 
                 XmlWriter textWriter;
-                if (fileName)
+                if (isFileName)
                 {
                     textWriter = XmlWriter.Create(xmlDirectory, settings);
                 }
@@ -105,7 +105,7 @@ namespace BatteryTest
                 textWriter.WriteStartElement("BatteryTest");
 
                 // The loop runs over SystemBatterySupport, not BatteryCount. BatteryData,
-                // BatteryInfo, BatteryLowTemp and HPBatteryCountrefeit must each have at least
+                // BatteryInfo, BatteryLowTemp and HPBatteryCounterfeit must each have at least
                 // SystemBatterySupport entries, or indexing throws.
                 for (i = 0; i < SystemBatterySupport; i++)
                 {
@@ -177,7 +177,7 @@ namespace BatteryTest
                         WriteElementWithAttribute(textWriter, "v", "i", "21", BatteryLowTemp[(int)i].ToString());                           //Battery Low Temp
                         // Written as "1" or "0", unlike the other flags, which are written as
                         // "True" or "False".
-                        WriteElementWithAttribute(textWriter, "v", "i", "22", (true == HPBatteryCountrefeit[(int)i] ? "1" : "0"));          //Battery Counterfeit
+                        WriteElementWithAttribute(textWriter, "v", "i", "22", (true == HPBatteryCounterfeit[(int)i] ? "1" : "0"));          //Battery Counterfeit
                         // Recall state is only known for the primary battery (slot 0) and the
                         // secondary battery (slot 1). Every other slot reports "0".
                         if (i == 0)
@@ -256,14 +256,14 @@ namespace BatteryTest
         /// </summary>
         private void GenerateBatteryChargeLog(byte ChargeIndex, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, ChargeTestStates CurrentState, uint CurrentChargeLevel)
         {
-            string LogDirectory;
+            string LogFile;
 
-            LogDirectory = "C:\\BatteryCharge.log";
+            LogFile = "C:\\BatteryCharge.log";
 
             try
             {
                 // FileShare.Read lets other readers view the log while it is being appended to.
-                using (FileStream stream = File.Open(LogDirectory,
+                using (FileStream stream = File.Open(LogFile,
                 FileMode.Append, FileAccess.Write, FileShare.Read))
                 {
                     // ASCII encoding replaces any non-ASCII characters in serial numbers or

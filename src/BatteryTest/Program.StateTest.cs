@@ -15,7 +15,7 @@ namespace BatteryTest
         /// returns false when battery 0, 1 or 2 ends with a state-test failure code, and true
         /// otherwise, including when testing was skipped.
         /// </summary>
-        private bool BatteryStateTest(ushort BatteryCount, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, bool[] HPBatteryCountrefeit, IXVEVO.BRCU.SystemInfo sysInfoForBattRecall)
+        private bool BatteryStateTest(ushort BatteryCount, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, bool[] HPBatteryCounterfeit, IXVEVO.BRCU.SystemInfo sysInfoForBattRecall)
         {
             // Gives the retest loop at most 4 passes.
             uint retry = 4;
@@ -71,7 +71,7 @@ namespace BatteryTest
             {
                 // If any slot is flagged counterfeit, every battery is marked 0xFF and the state
                 // and charge tests are skipped. Control goes straight to the XML log.
-                if (HPBatteryCountrefeit[j])
+                if (HPBatteryCounterfeit[j])
                 {
                     for (j = 0; j < SystemBatterySupport; j++)
                     {
@@ -160,8 +160,8 @@ namespace BatteryTest
 
                                 BatteryData[j].ChargeTempOk = true;
                                 // Charging temperature counts as not OK when the reading is above
-                                // that constant or when status bit 0x1000 (TempAlarm) is set.
-                                if ((BatteryInfo[j].Temperature > BAT_MANUF_SIGNATURE_BYTE1) || (BatteryData[j].TempAlarm))
+                                // 45 or when status bit 0x1000 (TempAlarm) is set.
+                                if ((BatteryInfo[j].Temperature > 45) || (BatteryData[j].TempAlarm))
                                 {
                                     BatteryData[j].ChargeTempOk = false;
                                 }
@@ -547,7 +547,7 @@ namespace BatteryTest
                 }
             }
         WriteLog:
-            GenerateXmlLogFile(BatteryCount, BatteryData, BatteryInfo, timestarted, timeended, ACPowerOn, ACadapterOK, BatteryLowTemp, HPBatteryCountrefeit, BattHealthOption, BatteryCare, sysInfoForBattRecall);
+            GenerateXmlLogFile(BatteryCount, BatteryData, BatteryInfo, timestarted, timeended, ACPowerOn, ACadapterOK, BatteryLowTemp, HPBatteryCounterfeit, BattHealthOption, BatteryCare, sysInfoForBattRecall);
 
             // Only these codes count as a state-test failure. Any other value, including 0xFF for
             // untested, lets the check go on to the next battery.

@@ -32,7 +32,7 @@ namespace BatteryTest
             NotPresent = 0xFF
         };
 
-        private bool[] HPBatteryCountrefeit = new bool[3];
+        private bool[] HPBatteryCounterfeit = new bool[3];
 
         // Application Error Codes
         private enum BatteryTestErrorCodes
@@ -346,14 +346,14 @@ namespace BatteryTest
         {
             bool ACPowerDetected;
             bool SmartAdapterDetected;
-            uint AdapterWatts = 99;
+            uint AdapterStatus = 99;
             ushort BatteryCount;
 
 
             XmlDocument[] BatteryXmlData = new XmlDocument[3];
             BatteryData[] BatteryStatus = new BatteryData[3];
             BatteryInfo[] BatteryInformation = new BatteryInfo[3];
-            bool[] BatteryReadyForInstallation = new bool[3];
+            bool[] BatteryLowTemp = new bool[3];
             object XMLData;
             uint ChargeControlValue;
             uint ReturnValue;
@@ -455,17 +455,15 @@ namespace BatteryTest
                     // Execute methods are kept for later calls, so every battery query below
                     // depends on this step having succeeded.
                     System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(path);
-                    var className = assembly.GetType("hputilsLib.CaslCommandClass", false);
-                    BT.CASL_ClassObject = Activator.CreateInstance(className);
-                    BT.CASL_Get = className.GetMethod("Get");
-                    BT.CASL_Set = className.GetMethod("Set");
-                    BT.CASL_Execute = className.GetMethod("Execute");
+                    Type caslCommandClass = assembly.GetType("hputilsLib.CaslCommandClass", false);
+                    BT.CASL_ClassObject = Activator.CreateInstance(caslCommandClass);
+                    BT.CASL_Get = caslCommandClass.GetMethod("Get");
+                    BT.CASL_Set = caslCommandClass.GetMethod("Set");
+                    BT.CASL_Execute = caslCommandClass.GetMethod("Execute");
 
                     BT.GetCASLVersionInfo();
 
-                    bool bNotify = false;
-
-                    // This detection runs before the XML dump and fills HPBatteryCountrefeit,
+                    // This detection runs before the XML dump and fills HPBatteryCounterfeit,
                     // which the dump reads for the HPBatteryType and NonHP values, so it must stay
                     // ahead of that block.
                     if (BT.NonHPBatteryDetection(BT))
@@ -477,17 +475,13 @@ namespace BatteryTest
                         BT.WriteDebugLogs("Non-HP battery detected. This might pose health and safety risks.");
                         BT.DebugPrint("HP recommends using HP batteries only. Using a non-compatible or non-HP battery might pose health and safety risks. The installed battery does not appear to be an HP battery and fast charging might not be available.");
                         BT.WriteDebugLogs("HP recommends using HP batteries only. Using a non-compatible or non-HP battery might pose health and safety risks. The installed battery does not appear to be an HP battery and fast charging might not be available.");
-                        if (BT.DumpXML)
-                        {
-                            bNotify = true;
-                        }
                     }
 
-                    SystemInfo lib = new SystemInfo();
+                    SystemInfo sysInfoForBattRecall = new SystemInfo();
                     Detect_EMUBatteryRecallv2.EBR2_DET det = new Detect_EMUBatteryRecallv2.EBR2_DET();
-                    // Recall detection fills lib, which supplies the Recalled value for batteries
-                    // 0 and 1 in the dump and is passed to the state test.
-                    det.runDetection(ref lib);
+                    // Recall detection fills sysInfoForBattRecall, which supplies the Recalled
+                    // value for batteries 0 and 1 in the dump and is passed to the state test.
+                    det.runDetection(ref sysInfoForBattRecall);
 
 
                     // XML dump mode returns 0 after writing the files and never runs the adapter,
@@ -520,23 +514,21 @@ namespace BatteryTest
                                 // the call returned 0.
                                 BatteryXmlData[i].LoadXml((string)XMLData);
                                 //New tag at child index 0 and 0
-                                XmlNode tNode = BatteryXmlData[i].DocumentElement.FirstChild.FirstChild;
-                                // Both added nodes use the same first grandchild of the document
-                                // element as their parent, so the extra values sit beside the
-                                // firmware data there.
-                                XmlElement tempxml = BatteryXmlData[i].CreateElement("HPBatteryType", "schemas-hp-com.casl");
+                                XmlNode dataNode = BatteryXmlData[i].DocumentElement.FirstChild.FirstChild;
+                                // Every added element goes under this first grandchild of the
+                                // document element, so the extra values sit beside the firmware
+                                // data there.
+                                XmlElement batteryTypeElement = BatteryXmlData[i].CreateElement("HPBatteryType", "schemas-hp-com.casl");
 
-                                if (BT.HPBatteryCountrefeit[i])
+                                if (BT.HPBatteryCounterfeit[i])
                                 {
-                                    tempxml.InnerText = "1";
+                                    batteryTypeElement.InnerText = "1";
                                 }
                                 else
                                 {
-                                    tempxml.InnerText = "0";
+                                    batteryTypeElement.InnerText = "0";
                                 }
-                                tNode.AppendChild(tempxml);
-
-                                XmlNode tNode2 = BatteryXmlData[i].DocumentElement.FirstChild.FirstChild;
+                                dataNode.AppendChild(batteryTypeElement);
 
                                 XmlElement node;
                                 // Each row is element name and value. A value stays "NA" when its
@@ -606,7 +598,7 @@ namespace BatteryTest
                                     data[3, 1] = "Not Activated";
                                 }
 
-                                if (BT.HPBatteryCountrefeit[i])
+                                if (BT.HPBatteryCounterfeit[i])
                                 {
                                     data[4, 1] = "1";
                                 }
@@ -619,19 +611,19 @@ namespace BatteryTest
                                 // battery; battery 2 always keeps Recalled as "NA".
                                 if (i == 0)
                                 {
-                                    data[5, 1] = ((int)lib.PrimaryBattery.RecallState).ToString();
+                                    data[5, 1] = ((int)sysInfoForBattRecall.PrimaryBattery.RecallState).ToString();
                                 }
 
                                 if (i == 1)
                                 {
-                                    data[5, 1] = ((int)lib.SecondaryBattery.RecallState).ToString();
+                                    data[5, 1] = ((int)sysInfoForBattRecall.SecondaryBattery.RecallState).ToString();
                                 }
 
                                 for (int j = 0; j < data.GetLength(0); j++)
                                 {
                                     node = BatteryXmlData[i].CreateElement(data[j, 0], "schemas-hp-com.casl");
                                     node.InnerText = data[j, 1];
-                                    tNode2.AppendChild(node);
+                                    dataNode.AppendChild(node);
                                 }
 
                                 // Dump Raw BIOS Information
@@ -731,7 +723,7 @@ namespace BatteryTest
                     BT.WriteDebugLogs("AC Power            : " + ACPowerDetected);
                     // Check Smart Adapter Support
 
-                    SmartAdapterDetected = BT.GetSmartAdapterStatus(ref AdapterWatts);
+                    SmartAdapterDetected = BT.GetSmartAdapterStatus(ref AdapterStatus);
 
                     // Determine supported battery count
                     BT.SystemBatterySupport = BT.GetSupportedBatteryCount();
@@ -879,7 +871,7 @@ namespace BatteryTest
                         // Dump Battery Test Progress to log file
                         BT.WriteDebugLogs("Battery State Test Started");
                         // Test battery state
-                        bool StateTest = BT.BatteryStateTest(BatteryCount, BatteryXmlData, BatteryStatus, BatteryInformation, ACPowerDetected, SmartAdapterDetected, BatteryReadyForInstallation, BT.HPBatteryCountrefeit, lib);
+                        bool StateTest = BT.BatteryStateTest(BatteryCount, BatteryXmlData, BatteryStatus, BatteryInformation, ACPowerDetected, SmartAdapterDetected, BatteryLowTemp, BT.HPBatteryCounterfeit, sysInfoForBattRecall);
                         // Dump Battery Test Progress to log file
                         BT.WriteDebugLogs("Battery State Test Finished");
                         // Exit if passed and power source test is disabled

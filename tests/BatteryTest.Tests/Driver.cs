@@ -104,11 +104,11 @@ namespace BatteryTest.Tests
         public void LoadCasl()
         {
             Assembly assembly = Assembly.LoadFrom(Path.Combine(BinDir, "Interop.hputilsLib.dll"));
-            Type className = assembly.GetType("hputilsLib.CaslCommandClass", false);
-            this["CASL_ClassObject"] = Activator.CreateInstance(className);
-            this["CASL_Get"] = className.GetMethod("Get");
-            this["CASL_Set"] = className.GetMethod("Set");
-            this["CASL_Execute"] = className.GetMethod("Execute");
+            Type caslCommandClass = assembly.GetType("hputilsLib.CaslCommandClass", false);
+            this["CASL_ClassObject"] = Activator.CreateInstance(caslCommandClass);
+            this["CASL_Get"] = caslCommandClass.GetMethod("Get");
+            this["CASL_Set"] = caslCommandClass.GetMethod("Set");
+            this["CASL_Execute"] = caslCommandClass.GetMethod("Execute");
         }
 
         /// <summary>

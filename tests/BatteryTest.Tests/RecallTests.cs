@@ -31,12 +31,12 @@ namespace BatteryTest.Tests
                 new XElement("SecondaryCTLabel", "5XDPB0CB3ABD2Y"), new XElement("SecondarySerialNumber", "07RRT 2020/11/02")))
                 .Save(Path.Combine(driver.Dir, "CTLabelTestData.xml"));
             driver.Options("-testmode", "-test=" + driver.Copy("data/batteries.xml"), "-log=" + Path.Combine(driver.Dir, "battery.xml"));
-            SystemInfo lib = new SystemInfo();
+            SystemInfo sysInfo = new SystemInfo();
             using (serviceRunning ? RecallServer.Start(ServicePort(), driver.Copy("recall-data.xml")) : null)
             {
-                new EBR2_DET().runDetection(ref lib);
+                new EBR2_DET().runDetection(ref sysInfo);
             }
-            return lib;
+            return sysInfo;
         }
 
         [Fact]
@@ -44,15 +44,15 @@ namespace BatteryTest.Tests
         {
             using (Driver driver = new Driver())
             {
-                SystemInfo lib = DetectInTestMode(driver, true);
+                SystemInfo sysInfo = DetectInTestMode(driver, true);
 
-                Assert.Equal(RecallStateEnum.Recall, lib.PrimaryBattery.RecallState);
-                Assert.Equal("https://batteryprogram.example/order?ct=6BZLU0AB3A7RKQ", lib.PrimaryBattery.OrderReplacementURL);
-                Assert.Equal(new DateTime(2027, 6, 30), lib.PrimaryBattery.ProgramEndDate);
-                Assert.Equal(RecallStateEnum.NoRecall, lib.SecondaryBattery.RecallState);
+                Assert.Equal(RecallStateEnum.Recall, sysInfo.PrimaryBattery.RecallState);
+                Assert.Equal("https://batteryprogram.example/order?ct=6BZLU0AB3A7RKQ", sysInfo.PrimaryBattery.OrderReplacementURL);
+                Assert.Equal(new DateTime(2027, 6, 30), sysInfo.PrimaryBattery.ProgramEndDate);
+                Assert.Equal(RecallStateEnum.NoRecall, sysInfo.SecondaryBattery.RecallState);
 
                 driver.ReadBatteries(true);
-                Assert.True(StateTestTests.RunStateTest(driver, lib));
+                Assert.True(StateTestTests.RunStateTest(driver, sysInfo));
                 XDocument xml = XDocument.Load(Path.Combine(driver.Dir, "battery.xml"));
                 Assert.Equal(new[] { "1", "2" }, new[] { StateTestTests.Entry(xml, 0, "v", 23), StateTestTests.Entry(xml, 1, "v", 23) });
                 Assert.Equal("255", StateTestTests.Entry(xml, 0, "r", 6));
@@ -64,11 +64,11 @@ namespace BatteryTest.Tests
         {
             using (Driver driver = new Driver())
             {
-                SystemInfo lib = DetectInTestMode(driver, false);
+                SystemInfo sysInfo = DetectInTestMode(driver, false);
 
-                Assert.Equal(NotAvailable, lib.WebxStatus);
-                Assert.Equal(RecallStateEnum.NotAvailable, lib.PrimaryBattery.RecallState);
-                Assert.Equal(RecallStateEnum.NotAvailable, lib.SecondaryBattery.RecallState);
+                Assert.Equal(NotAvailable, sysInfo.WebxStatus);
+                Assert.Equal(RecallStateEnum.NotAvailable, sysInfo.PrimaryBattery.RecallState);
+                Assert.Equal(RecallStateEnum.NotAvailable, sysInfo.SecondaryBattery.RecallState);
                 Assert.Contains(NotAvailable, driver.Log);
             }
         }
@@ -85,13 +85,13 @@ namespace BatteryTest.Tests
                 driver.Edit("wmi-data.xml", doc => doc.Root.Element("namespace").Element("class").Element("instance").Elements("property")
                     .Single(p => (string)p.Attribute("name") == "Product").Value = board);
                 StateTestTests.SetBiosSetting(driver, "Serial Number", serial);
-                SystemInfo lib = new SystemInfo();
+                SystemInfo sysInfo = new SystemInfo();
 
-                new EBR2_DET().runDetection(ref lib);
+                new EBR2_DET().runDetection(ref sysInfo);
 
                 // Past both gates the batteries are looked up; no CASL answers here, so none is read.
-                Assert.Equal(state, lib.PrimaryBattery.RecallState);
-                Assert.Equal(state, lib.SecondaryBattery.RecallState);
+                Assert.Equal(state, sysInfo.PrimaryBattery.RecallState);
+                Assert.Equal(state, sysInfo.SecondaryBattery.RecallState);
                 Assert.Equal(state == RecallStateEnum.Unknown, driver.Log.Contains("Starting Detect Batteries and Check Status:"));
             }
         }

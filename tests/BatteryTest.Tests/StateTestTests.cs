@@ -20,7 +20,7 @@ namespace BatteryTest.Tests
         internal static bool RunStateTest(Driver driver, SystemInfo recall)
         {
             return (bool)driver.Call("BatteryStateTest", driver.BatteryCount, driver.BatteryXmlData, driver.BatteryData, driver.BatteryInfo,
-                true, true, new bool[3], driver["HPBatteryCountrefeit"], recall);
+                true, true, new bool[3], driver["HPBatteryCounterfeit"], recall);
         }
 
         /// <summary>Sets (or with null removes) a BIOS setting in the WMI stand-in's machine.</summary>
@@ -95,7 +95,7 @@ namespace BatteryTest.Tests
                 driver.Options("-test=" + file, "-log=" + report);
 
                 Assert.True((bool)driver.Call("NonHPBatteryDetection", driver.BT));
-                Assert.Equal(new[] { false, true, false }, (bool[])driver["HPBatteryCountrefeit"]);
+                Assert.Equal(new[] { false, true, false }, (bool[])driver["HPBatteryCounterfeit"]);
 
                 driver.ReadBatteries(true);
                 Assert.True(RunStateTest(driver, new SystemInfo()));

@@ -195,14 +195,14 @@ namespace IXVEVO.BRCU
                 // With throwOnError false, a missing type gives null. CreateInstance then throws,
                 // the catch logs it, and the method returns null.
                 Type caslCommandClass = CaslAssemblyInstance.GetType("hputilsLib.CaslCommandClass", false);
-                Object CaslCommandClass = Activator.CreateInstance(caslCommandClass);
+                Object caslCommandObject = Activator.CreateInstance(caslCommandClass);
                 MethodInfo caslGetCommand = caslCommandClass.GetMethod("Get");
                 object[] caslGetParams = new object[2];
                 caslGetParams[0] = caslCommand;
                 // The second argument is a by-ref slot. Invoke writes the result back into the
                 // array, so it is read from caslGetParams[1] after the call.
                 caslGetParams[1] = new object();
-                caslGetCommand.Invoke(CaslCommandClass, caslGetParams);
+                caslGetCommand.Invoke(caslCommandObject, caslGetParams);
                 caslCommandResult = caslGetParams[1];
             }
             catch (Exception ex)
@@ -219,15 +219,15 @@ namespace IXVEVO.BRCU
             {
 
                 Type caslCommandClass = CaslAssemblyInstance.GetType("hputilsLib.CaslCommandClass", false);
-                Object CaslCommandClass = Activator.CreateInstance(caslCommandClass);
+                Object caslCommandObject = Activator.CreateInstance(caslCommandClass);
                 MethodInfo caslExecuteCommand = caslCommandClass.GetMethod("Execute");
-                object[] caslGetParams = new object[3];
-                caslGetParams[0] = caslCommand;
-                caslGetParams[1] = commandParam;
-                caslGetParams[2] = new object();
-                // Same by-ref pattern as above, with the result returned in caslGetParams[2].
-                caslExecuteCommand.Invoke(CaslCommandClass, caslGetParams);
-                caslCommandResult = caslGetParams[2];
+                object[] caslExecuteParams = new object[3];
+                caslExecuteParams[0] = caslCommand;
+                caslExecuteParams[1] = commandParam;
+                caslExecuteParams[2] = new object();
+                // Same by-ref pattern as above, with the result returned in caslExecuteParams[2].
+                caslExecuteCommand.Invoke(caslCommandObject, caslExecuteParams);
+                caslCommandResult = caslExecuteParams[2];
             }
             catch (Exception ex)
             {
