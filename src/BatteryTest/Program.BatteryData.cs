@@ -397,12 +397,12 @@ namespace BatteryTest
         /// </summary>
         private bool CheckBatteryAlarms(byte ChargeIndex, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo)
         {
-            if ((BatteryInfo[ChargeIndex].StatusWord & 0x8000) != 0)
+            if ((BatteryInfo[ChargeIndex].StatusWord & BATT_STATUS_OVER_CHARGED_ALARM) != 0)
             {
                 return false;
             }
 
-            if ((BatteryInfo[ChargeIndex].StatusWord & 0x1000) != 0)
+            if ((BatteryInfo[ChargeIndex].StatusWord & BATT_STATUS_OVER_TEMP_ALARM) != 0)
             {
                 return false;
             }

@@ -435,12 +435,12 @@ namespace BatteryTest
             {
                 // Non-whitespace characters are skipped. Each candidate date must start right
                 // after a whitespace character.
-                if (!char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals(' ') &&
-                    !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\t') &&
-                    !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\n') &&
-                    !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\r') &&
-                    !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\f') &&
-                    !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\v'))
+                if (SerialNumber[SerialCount] != ' ' &&
+                    SerialNumber[SerialCount] != '\t' &&
+                    SerialNumber[SerialCount] != '\n' &&
+                    SerialNumber[SerialCount] != '\r' &&
+                    SerialNumber[SerialCount] != '\f' &&
+                    SerialNumber[SerialCount] != '\v')
                 {
                     SerialCount++;
                     continue;
@@ -463,14 +463,14 @@ namespace BatteryTest
                 // This test runs even when no slashes matched at this position. It then sees the
                 // strings from the last slash match, or the non-digit placeholders if there was
                 // none.
-                if (isdigit(char.Parse(MonthString.Substring(0, 1))) &&
-                    isdigit(char.Parse(MonthString.Substring(1, 1))) &&
-                    isdigit(char.Parse(DayString.Substring(0, 1))) &&
-                    isdigit(char.Parse(DayString.Substring(1, 1))) &&
-                    isdigit(char.Parse(YearString.Substring(0, 1))) &&
-                    isdigit(char.Parse(YearString.Substring(1, 1))) &&
-                    isdigit(char.Parse(YearString.Substring(2, 1))) &&
-                    isdigit(char.Parse(YearString.Substring(3, 1))))
+                if (isdigit(MonthString[0]) &&
+                    isdigit(MonthString[1]) &&
+                    isdigit(DayString[0]) &&
+                    isdigit(DayString[1]) &&
+                    isdigit(YearString[0]) &&
+                    isdigit(YearString[1]) &&
+                    isdigit(YearString[2]) &&
+                    isdigit(YearString[3]))
                 {
                     found = true;
                     break;
@@ -485,12 +485,12 @@ namespace BatteryTest
                 SerialCount = 0;
                 while (SerialCount < SerialNumber.Length)
                 {
-                    if (!char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals(' ') &&
-                        !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\t') &&
-                        !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\n') &&
-                        !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\r') &&
-                        !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\f') &&
-                        !char.Parse(SerialNumber.Substring(SerialCount, 1)).Equals('\v'))
+                    if (SerialNumber[SerialCount] != ' ' &&
+                        SerialNumber[SerialCount] != '\t' &&
+                        SerialNumber[SerialCount] != '\n' &&
+                        SerialNumber[SerialCount] != '\r' &&
+                        SerialNumber[SerialCount] != '\f' &&
+                        SerialNumber[SerialCount] != '\v')
                     {
                         SerialCount++;
                         continue;
@@ -507,14 +507,14 @@ namespace BatteryTest
                         DayString = SerialNumber.Substring(SerialCount + 4, 2); // Day must be decimal of 1 to 31.
                         YearString = SerialNumber.Substring(SerialCount + 7, 4); // Year must be after 2000.
                     }
-                    if (isdigit(char.Parse(MonthString.Substring(0, 1))) &&
-                        isdigit(char.Parse(MonthString.Substring(1, 1))) &&
-                        isdigit(char.Parse(DayString.Substring(0, 1))) &&
-                        isdigit(char.Parse(DayString.Substring(1, 1))) &&
-                        isdigit(char.Parse(YearString.Substring(0, 1))) &&
-                        isdigit(char.Parse(YearString.Substring(1, 1))) &&
-                        isdigit(char.Parse(YearString.Substring(2, 1))) &&
-                        isdigit(char.Parse(YearString.Substring(3, 1))))
+                    if (isdigit(MonthString[0]) &&
+                        isdigit(MonthString[1]) &&
+                        isdigit(DayString[0]) &&
+                        isdigit(DayString[1]) &&
+                        isdigit(YearString[0]) &&
+                        isdigit(YearString[1]) &&
+                        isdigit(YearString[2]) &&
+                        isdigit(YearString[3]))
                     {
                         found = true;
                         break;

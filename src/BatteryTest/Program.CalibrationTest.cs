@@ -52,7 +52,7 @@ namespace BatteryTest
             SetBatteryChargeState(1, ChargeControl.Normal);
             if (SystemBatterySupport > 2)
                 SetBatteryChargeState(2, ChargeControl.Normal);
-            SetBatteryChargeState(99, ChargeControl.Normal);
+            SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
 
             // Data is loaded before the Present check, because that check reads the freshly parsed
             // BatteryData.
@@ -115,7 +115,7 @@ namespace BatteryTest
 
                 // A nonzero return means the state change was refused. The exit path then still
                 // attempts to restore Normal on both the battery and AC.
-                if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.ForcedCharge) != 0)
+                if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.ForcedCharge) != enReturnCode.e_OK)
                 {
                     HandleTestError("Failed Setting Battery to Forced Charge.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_FORCED_CHARGE_FAILURE);
                     goto ErrorExit;
@@ -202,7 +202,7 @@ namespace BatteryTest
 
                 // The battery is first returned to Normal before IdleState is requested. The
                 // IdleState call's result is not checked.
-                if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.Normal) != 0)
+                if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.Normal) != enReturnCode.e_OK)
                 {
                     HandleTestError("Failed Setting Battery to Normal Operation.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_NORMAL_OPERATION_FAILURE);
                     goto ErrorExit;
@@ -210,16 +210,16 @@ namespace BatteryTest
 
                 SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.IdleState);
                 
-                // Index 99 is used throughout for the AC side. AC is set back to Normal before
+                // BatteryIndex.PLATFORM is the AC side throughout. AC is set back to Normal before
                 // ForcedDischarge is applied, the same order used at the start of the test.
-                if (SetBatteryChargeState(99, ChargeControl.Normal) != 0)
+                if (SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal) != enReturnCode.e_OK)
                 {
                     HandleTestError("Failed Setting AC to Normal Operation.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_AC_NORMAL_FAILURE);
                     goto ErrorExit;
                 }
                 // With AC set this way and the battery idle, the battery is neither charged nor
                 // drained for the idle period.
-                if (SetBatteryChargeState(99, ChargeControl.ForcedDischarge) != 0)
+                if (SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                 {
                     HandleTestError("Failed Setting AC to Disabled Charge Operation.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_AC_DISABLE_FAILURE);
                     goto ErrorExit;
@@ -252,7 +252,7 @@ namespace BatteryTest
                     }
                     else
                     {
-                        System.Threading.Thread.Sleep(10 * 1000);
+                        Thread.Sleep(10 * 1000);
                     }
                     IdleBattery++;
                 }
@@ -271,7 +271,7 @@ namespace BatteryTest
 
                     GetBatteryTestData(SelectedBatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
                     CurrentBatteryCapacity = GetBatteryCapacity(SelectedBatteryIndex, BatteryData, BatteryInfo);
-                    if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.ForcedDischarge) != 0)
+                    if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                     {
                         HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_FORCED_DISCHARGE_FAILURE);
                         goto ErrorExit;
@@ -330,7 +330,7 @@ namespace BatteryTest
                     // The battery is switched to forced charge straight after discharge so that it
                     // does not sit at the low level. Types 2 and 4 then wait below for that charge
                     // to finish.
-                    if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.ForcedCharge) != 0)
+                    if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.ForcedCharge) != enReturnCode.e_OK)
                     {
                         HandleTestError("Failed Setting Battery to Charge.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_FORCED_CHARGE_FAILURE);
                         goto ErrorExit;
@@ -350,7 +350,7 @@ namespace BatteryTest
                         GetBatteryTestData(SelectedBatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
                         CurrentBatteryCapacity = GetBatteryCapacity(SelectedBatteryIndex, BatteryData, BatteryInfo);
 
-                        if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.ForcedCharge) != 0)
+                        if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.ForcedCharge) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting Battery to Forced Charge.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_FORCED_CHARGE_FAILURE);
                             goto ErrorExit;
@@ -432,19 +432,19 @@ namespace BatteryTest
                         GetBatteryTestData(SelectedBatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
                         CurrentBatteryCapacity = GetBatteryCapacity(SelectedBatteryIndex, BatteryData, BatteryInfo);
 
-                        if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.Normal) != 0)
+                        if (SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.Normal) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting Battery to Normal Operation.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_NORMAL_OPERATION_FAILURE);
                             goto ErrorExit;
                         }
 
                         SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.IdleState);
-                        if (SetBatteryChargeState(99, ChargeControl.Normal) != 0)
+                        if (SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting AC to Normal Operation.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_AC_NORMAL_FAILURE);
                             goto ErrorExit;
                         }
-                        if (SetBatteryChargeState(99, ChargeControl.ForcedDischarge) != 0)
+                        if (SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting AC to Disabled Charge Operation.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_AC_DISABLE_FAILURE);
                             goto ErrorExit;
@@ -464,7 +464,7 @@ namespace BatteryTest
                             }
                             else
                             {
-                                System.Threading.Thread.Sleep(10 * 1000);
+                                Thread.Sleep(10 * 1000);
                             }
                             // The type 4 idle wait reports in the fourth band. For example, with
                             // StatusNotification 25 at i = 899, this gives 75 + 22475/900 = 99.
@@ -481,13 +481,13 @@ namespace BatteryTest
         // Normal Completion
         EscapeExit:
         SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.Normal);
-        SetBatteryChargeState(99, ChargeControl.Normal);
+        SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
             return true;
         // Error paths reset the same two states as the success path before returning false. The
         // results of these resets are ignored.
         ErrorExit:
         SetBatteryChargeState(SelectedBatteryIndex, ChargeControl.Normal);
-        SetBatteryChargeState(99, ChargeControl.Normal);
+        SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
             DebugPrint("Calibration Test Failed.");
             WriteDebugLogs("Calibration Test Failed.");
             return false;

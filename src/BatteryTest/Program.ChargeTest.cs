@@ -54,18 +54,18 @@ namespace BatteryTest
             }
 
             //Clear out charge controls
-            SetBatteryChargeState(BatteryTest.Program.BatteryIndex.BOTH, ChargeControl.Normal);
+            SetBatteryChargeState(BatteryIndex.BOTH, ChargeControl.Normal);
             // All controls are reset to Normal before any reading, so a forced state left by an
             // interrupted run cannot skew the checks below. EXTERNAL is only touched when more
             // than two batteries are supported.
-            SetBatteryChargeState(BatteryTest.Program.BatteryIndex.INTERNAL, ChargeControl.Normal);
+            SetBatteryChargeState(BatteryIndex.INTERNAL, ChargeControl.Normal);
 
             if (SystemBatterySupport > 2)
             {
-                SetBatteryChargeState(BatteryTest.Program.BatteryIndex.EXTERNAL, ChargeControl.Normal);
+                SetBatteryChargeState(BatteryIndex.EXTERNAL, ChargeControl.Normal);
             }
 
-            SetBatteryChargeState(BatteryTest.Program.BatteryIndex.PLATFORM, ChargeControl.Normal);
+            SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
 
             // Fresh data is required before the alarm, cycle count, presence and capacity gates.
             // Each gate fails the test before any forced charge or discharge is applied.
@@ -73,7 +73,7 @@ namespace BatteryTest
 
             // StatusWord is tested against the mask as a whole, so any one of its bits is enough
             // to end the test.
-            if ((BatteryInfo[ChargeIndex].StatusWord & 0x9000) != 0) //over charge or over temperature alarm
+            if ((BatteryInfo[ChargeIndex].StatusWord & (BATT_STATUS_OVER_CHARGED_ALARM | BATT_STATUS_OVER_TEMP_ALARM)) != 0) //over charge or over temperature alarm
             {
                 HandleTestError("Battery Alarm Detected. Ending Test.", BatteryTestErrorCodes.ERROR_CHARGETEST_BATTERY_ALARM);
                 return (false);
@@ -182,7 +182,7 @@ namespace BatteryTest
 
                         // Platform Normal is asserted every time the initial state runs, including
                         // after a resume that lands here.
-                        if (SetBatteryChargeState(BatteryTest.Program.BatteryIndex.PLATFORM, ChargeControl.Normal) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                        if (SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting AC to Normal Operation.", BatteryTestErrorCodes.ERROR_CHARGETEST_AC_NORMAL_FAILURE);
                             return (false);
@@ -236,7 +236,7 @@ namespace BatteryTest
                             // The middle band, from FullChargeReset up to UpperChargeLevel, is
                             // first drained to FullChargeReset and then charged. No cycle is
                             // counted for this drain.
-                            if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                            if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                             {
                                 HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_DISCHARGE_FAILURE);
                                 return (false);
@@ -252,7 +252,7 @@ namespace BatteryTest
                             while (PercentComplete > ChargeTest_FullChargeReset)
                             {
                                 //Force Discharging
-                                if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                                if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                                 {
                                     HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_DISCHARGE_FAILURE);
                                     return (false);
@@ -265,7 +265,7 @@ namespace BatteryTest
                                 {
                                     HandleTestError("Battery Alarm Detected. Ending Test.", BatteryTestErrorCodes.ERROR_CHARGETEST_BATTERY_ALARM);
                                     SetBatteryChargeState(ChargeIndex, ChargeControl.Normal);
-                                    SetBatteryChargeState(BatteryTest.Program.BatteryIndex.PLATFORM, ChargeControl.Normal);
+                                    SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
                                     return (false);
                                 }
 
@@ -310,7 +310,7 @@ namespace BatteryTest
                         if (CycleCount > 0)
                         {
                             //Force Discharging
-                            if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                            if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                             {
                                 HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_DISCHARGE_FAILURE);
                                 return (false);
@@ -324,7 +324,7 @@ namespace BatteryTest
                             while (PercentComplete > ChargeTest_LowerChargeLevel)
                             {
                                 //Force Discharging
-                                if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                                if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                                 {
                                     HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_DISCHARGE_FAILURE);
                                     return (false);
@@ -337,7 +337,7 @@ namespace BatteryTest
                                 {
                                     HandleTestError("Battery Alarm Detected. Ending Test.", BatteryTestErrorCodes.ERROR_CHARGETEST_BATTERY_ALARM);
                                     SetBatteryChargeState(ChargeIndex, ChargeControl.Normal);
-                                    SetBatteryChargeState(BatteryTest.Program.BatteryIndex.PLATFORM, ChargeControl.Normal);
+                                    SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
                                     return (false);
                                 }
 
@@ -364,7 +364,7 @@ namespace BatteryTest
                         else
                         {
                             //Force Discharging
-                            if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                            if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                             {
                                 HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_DISCHARGE_FAILURE);
                                 return (false);
@@ -378,7 +378,7 @@ namespace BatteryTest
                             while (PercentComplete > ChargeTest_UpperParkValue)
                             {
                                 //Force Discharging
-                                if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                                if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                                 {
                                     HandleTestError("Failed Setting Battery to Forced Discharge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_DISCHARGE_FAILURE);
                                     return (false);
@@ -391,7 +391,7 @@ namespace BatteryTest
                                 {
                                     HandleTestError("Battery Alarm Detected. Ending Test.", BatteryTestErrorCodes.ERROR_CHARGETEST_BATTERY_ALARM);
                                     SetBatteryChargeState(ChargeIndex, ChargeControl.Normal);
-                                    SetBatteryChargeState(BatteryTest.Program.BatteryIndex.PLATFORM, ChargeControl.Normal);
+                                    SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
                                     return (false);
                                 }
 
@@ -427,7 +427,7 @@ namespace BatteryTest
                         GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
 
                         //Force Charging
-                        if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedCharge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                        if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedCharge) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting Battery to Forced Charge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_CHARGE_FAILURE);
                             return (false);
@@ -445,7 +445,7 @@ namespace BatteryTest
                         while (PercentComplete < ChargeTest_UpperChargeLevel)
                         {
                             //Force Charging. OEM AC adapters require this every 10 seconds or it ends up in Normal Mode.
-                            if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedCharge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                            if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedCharge) != enReturnCode.e_OK)
                             {
                                 HandleTestError("Failed Setting Battery to Forced Charge.", BatteryTestErrorCodes.ERROR_CHARGETEST_FORCED_CHARGE_FAILURE);
                                 return (false);
@@ -458,7 +458,7 @@ namespace BatteryTest
                             {
                                 HandleTestError("Battery Alarm Detected. Ending Test.", BatteryTestErrorCodes.ERROR_CHARGETEST_BATTERY_ALARM);
                                 SetBatteryChargeState(ChargeIndex, ChargeControl.Normal);
-                                SetBatteryChargeState(BatteryTest.Program.BatteryIndex.PLATFORM, ChargeControl.Normal);
+                                SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
                                 return (false);
                             }
 
@@ -481,7 +481,7 @@ namespace BatteryTest
                                 // ChargeTimeout is in seconds. It is only checked once per poll,
                                 // so the real limit rounds up to the next 10 s step. A stall
                                 // leaves the battery in forced charge when the method returns.
-                                if (((TimeSpan)(DateTime.Now - LastTime)).TotalSeconds > ChargeTest_ChargeTimeout && PercentComplete == PreviousCapacity) //Charge has stopped increasing
+                                if ((DateTime.Now - LastTime).TotalSeconds > ChargeTest_ChargeTimeout && PercentComplete == PreviousCapacity) //Charge has stopped increasing
                                 {
                                     HandleTestError("Battery Charge Timeout.", BatteryTestErrorCodes.ERROR_CHARGETEST_CHARGE_TIMEOUT);
                                     return (false);
@@ -523,7 +523,7 @@ namespace BatteryTest
                         GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
 
                         //Set Battery to Normal Operation
-                        if (SetBatteryChargeState(ChargeIndex, ChargeControl.Normal) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                        if (SetBatteryChargeState(ChargeIndex, ChargeControl.Normal) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting Battery to Normal Operation.", BatteryTestErrorCodes.ERROR_CHARGETEST_NORMAL_OPERATION_FAILURE);
                             return (false);
@@ -533,14 +533,14 @@ namespace BatteryTest
                         SetBatteryChargeState(ChargeIndex, ChargeControl.IdleState);
 
                         //Platform Normal. AC On. For OEM Adapters.
-                        if (SetBatteryChargeState(BatteryTest.Program.BatteryIndex.PLATFORM, ChargeControl.Normal) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                        if (SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting AC to Normal Operation.", BatteryTestErrorCodes.ERROR_CHARGETEST_AC_NORMAL_FAILURE);
                             return (false);
                         }
 
                         //Platform Disable Charge. AC Off. For Non-OEM Adapters.
-                        if (SetBatteryChargeState(BatteryTest.Program.BatteryIndex.PLATFORM, ChargeControl.ForcedDischarge) != (UInt32)BatteryTest.Program.ErrorCode.TEST_PASSED)
+                        if (SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
                         {
                             HandleTestError("Failed Setting AC to Disabled Charge Operation.", BatteryTestErrorCodes.ERROR_CHARGETEST_AC_DISABLE_FAILURE);
                             return (false);
@@ -567,8 +567,8 @@ namespace BatteryTest
             // isPackSupplierValid, for example "123-4". Manufacturer must be non-null; a string
             // too short for a format's checks is not that format. The && operators stop at the
             // first failing test.
-            if ((Manufacturer.Length > 4) && (isdigit(char.Parse(Manufacturer.Substring(0, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(1, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(2, 1))))
-                && (char.Parse(Manufacturer.Substring(3, 1)).Equals('-')) && (isPackSupplierValid(char.Parse(Manufacturer.Substring(4, 1)))))
+            if ((Manufacturer.Length > 4) && (isdigit(Manufacturer[0])) && (isdigit(Manufacturer[1])) && (isdigit(Manufacturer[2]))
+                && (Manufacturer[3] == '-') && (isPackSupplierValid(Manufacturer[4])))
             {
                 // Unmapped codes, such as '6' or any letter other than A to C, leave the value at
                 // MAX.
@@ -617,8 +617,8 @@ namespace BatteryTest
                     PackSupplier = PACK_SUPPLIER.PACK_SUPPLIER_SUNWODA;
                 }
             }
-            else if ((Manufacturer.Length > 3) && (isdigit(char.Parse(Manufacturer.Substring(0, 1)))) && (isdigit(char.Parse(Manufacturer.Substring(1, 1)))) && (char.Parse(Manufacturer.Substring(2, 1)).Equals('-'))
-                && (isdigit(char.Parse(Manufacturer.Substring(3, 1)))))
+            else if ((Manufacturer.Length > 3) && (isdigit(Manufacturer[0])) && (isdigit(Manufacturer[1])) && (Manufacturer[2] == '-')
+                && (isdigit(Manufacturer[3])))
             {
                 // Letter codes cannot occur here because position 3 must be a digit.
                 if (Manufacturer[3] == '1')

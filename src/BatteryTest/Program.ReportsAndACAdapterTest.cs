@@ -126,58 +126,58 @@ namespace BatteryTest
                     WriteElementWithAttribute(textWriter, "r", "i", "3", SystemBatterySupport.ToString());                                  //Battery Connect
                     WriteElementWithAttribute(textWriter, "r", "i", "4", BatteryCount.ToString());                                          //Battery Card Supported
                     WriteElementWithAttribute(textWriter, "r", "i", "5", i.ToString());                                                     //Battery Card
-                    WriteElementWithAttribute(textWriter, "r", "i", "6", BatteryData[(int)i].TestResult.ToString());                        //Test_Result
+                    WriteElementWithAttribute(textWriter, "r", "i", "6", BatteryData[i].TestResult.ToString());                        //Test_Result
                     // Run time is the whole test's duration in seconds. It is the same value for
                     // every battery.
                     WriteElementWithAttribute(textWriter, "r", "i", "7", TestCompleted.Subtract(TestStartTime).TotalSeconds.ToString());    //Run Time In Seconds
-                    WriteElementWithAttribute(textWriter, "r", "i", "8", BatteryData[(int)i].BatteryIndividualLogicStateResult.ToString()); //Battery Status
-                    WriteElementWithAttribute(textWriter, "r", "i", "9", BatteryData[(int)i].BatteryIndividualChargeStateResult.ToString()); //Battery Test Status
+                    WriteElementWithAttribute(textWriter, "r", "i", "8", BatteryData[i].BatteryIndividualLogicStateResult.ToString()); //Battery Status
+                    WriteElementWithAttribute(textWriter, "r", "i", "9", BatteryData[i].BatteryIndividualChargeStateResult.ToString()); //Battery Test Status
 
 
                     // Slots without a battery still get the "r" entries, but they get no "p" or
                     // "v" entries.
-                    if (BatteryData[(int)i].Present)
+                    if (BatteryData[i].Present)
                     {
-                        WriteElementWithAttribute(textWriter, "p", "i", "1", BatteryInfo[(int)i].DesignCapacity.ToString());                //Design Capacity
-                        WriteElementWithAttribute(textWriter, "p", "i", "2", BatteryInfo[(int)i].FullChargeCapacity.ToString());            //Full Charge Capacity
-                        WriteElementWithAttribute(textWriter, "p", "i", "3", BatteryData[(int)i].RemainingCapacity.ToString());             //Current Charge
-                        WriteElementWithAttribute(textWriter, "p", "i", "4", BatteryInfo[(int)i].MaxError.ToString());                      //POST Uncertainty
-                        WriteElementWithAttribute(textWriter, "p", "i", "5", BatteryInfo[(int)i].CycleCount.ToString());                    //Cycle Count
-                        WriteElementWithAttribute(textWriter, "p", "i", "6", BatteryInfo[(int)i].Temperature.ToString());                   //Temperature
-                        WriteElementWithAttribute(textWriter, "p", "i", "7", BatteryInfo[(int)i].Voltage.ToString());                       //Voltage
-                        WriteElementWithAttribute(textWriter, "p", "i", "8", BatteryInfo[(int)i].Current.ToString());                       //Current
-                        WriteElementWithAttribute(textWriter, "p", "i", "9", BatteryInfo[(int)i].DesignVoltage.ToString());                 //Nominal Voltage
-                        WriteElementWithAttribute(textWriter, "p", "i", "10", BatteryInfo[(int)i].StatusWord.ToString());                   //Battery State Flags
-                        WriteElementWithAttribute(textWriter, "p", "i", "11", BatteryInfo[(int)i].CellVoltage1.ToString());                 //Cell 1 Voltage
-                        WriteElementWithAttribute(textWriter, "p", "i", "12", BatteryInfo[(int)i].CellVoltage2.ToString());                 //Cell 2 Voltage
-                        WriteElementWithAttribute(textWriter, "p", "i", "13", BatteryInfo[(int)i].CellVoltage3.ToString());                 //Cell 3 Voltage
-                        WriteElementWithAttribute(textWriter, "p", "i", "14", BatteryInfo[(int)i].CellVoltage4.ToString());                 //Cell 4 Voltage
-                        WriteElementWithAttribute(textWriter, "p", "i", "15", BatteryData[(int)i].SerialNumber);                            //Serial Number
-                        WriteElementWithAttribute(textWriter, "p", "i", "16", BatteryData[(int)i].Manufacturer);                            //Manufacturer
-                        WriteElementWithAttribute(textWriter, "p", "i", "17", BatteryData[(int)i].CTLabel);                                 //Battery id / CT Label
+                        WriteElementWithAttribute(textWriter, "p", "i", "1", BatteryInfo[i].DesignCapacity.ToString());                //Design Capacity
+                        WriteElementWithAttribute(textWriter, "p", "i", "2", BatteryInfo[i].FullChargeCapacity.ToString());            //Full Charge Capacity
+                        WriteElementWithAttribute(textWriter, "p", "i", "3", BatteryData[i].RemainingCapacity.ToString());             //Current Charge
+                        WriteElementWithAttribute(textWriter, "p", "i", "4", BatteryInfo[i].MaxError.ToString());                      //POST Uncertainty
+                        WriteElementWithAttribute(textWriter, "p", "i", "5", BatteryInfo[i].CycleCount.ToString());                    //Cycle Count
+                        WriteElementWithAttribute(textWriter, "p", "i", "6", BatteryInfo[i].Temperature.ToString());                   //Temperature
+                        WriteElementWithAttribute(textWriter, "p", "i", "7", BatteryInfo[i].Voltage.ToString());                       //Voltage
+                        WriteElementWithAttribute(textWriter, "p", "i", "8", BatteryInfo[i].Current.ToString());                       //Current
+                        WriteElementWithAttribute(textWriter, "p", "i", "9", BatteryInfo[i].DesignVoltage.ToString());                 //Nominal Voltage
+                        WriteElementWithAttribute(textWriter, "p", "i", "10", BatteryInfo[i].StatusWord.ToString());                   //Battery State Flags
+                        WriteElementWithAttribute(textWriter, "p", "i", "11", BatteryInfo[i].CellVoltage1.ToString());                 //Cell 1 Voltage
+                        WriteElementWithAttribute(textWriter, "p", "i", "12", BatteryInfo[i].CellVoltage2.ToString());                 //Cell 2 Voltage
+                        WriteElementWithAttribute(textWriter, "p", "i", "13", BatteryInfo[i].CellVoltage3.ToString());                 //Cell 3 Voltage
+                        WriteElementWithAttribute(textWriter, "p", "i", "14", BatteryInfo[i].CellVoltage4.ToString());                 //Cell 4 Voltage
+                        WriteElementWithAttribute(textWriter, "p", "i", "15", BatteryData[i].SerialNumber);                            //Serial Number
+                        WriteElementWithAttribute(textWriter, "p", "i", "16", BatteryData[i].Manufacturer);                            //Manufacturer
+                        WriteElementWithAttribute(textWriter, "p", "i", "17", BatteryData[i].CTLabel);                                 //Battery id / CT Label
                         WriteElementWithAttribute(textWriter, "v", "i", "1", i.ToString());                                                 //Battery
-                        WriteElementWithAttribute(textWriter, "v", "i", "2", BatteryData[(int)i].WarrantyLength.ToString());                //Warranty Length
-                        WriteElementWithAttribute(textWriter, "v", "i", "3", BatteryData[(int)i].CalibrationType.ToString());                //Calibration Type
+                        WriteElementWithAttribute(textWriter, "v", "i", "2", BatteryData[i].WarrantyLength.ToString());                //Warranty Length
+                        WriteElementWithAttribute(textWriter, "v", "i", "3", BatteryData[i].CalibrationType.ToString());                //Calibration Type
                         WriteElementWithAttribute(textWriter, "v", "i", "4", SystemBatterySupport.ToString());                              //Battery Connector
                         WriteElementWithAttribute(textWriter, "v", "i", "5", BatteryCount.ToString());                                      //Battery Port Supported
                         WriteElementWithAttribute(textWriter, "v", "i", "6", ChargeControlSupported.ToString());                            //Charge Ctrl Supported
                         WriteElementWithAttribute(textWriter, "v", "i", "7", ACPowerOn.ToString());                                         //AC Power
-                        WriteElementWithAttribute(textWriter, "v", "i", "8", BatteryData[(int)i].ChargeTempOk.ToString());                  //Battery Temp On
-                        WriteElementWithAttribute(textWriter, "v", "i", "10", BatteryData[(int)i].ChargeTest.ToString());                   //Battery Charge Test
-                        WriteElementWithAttribute(textWriter, "v", "i", "11", BatteryData[(int)i].ChargeCapacity.ToString());               //Battery Charge Level
-                        WriteElementWithAttribute(textWriter, "v", "i", "12", BatteryData[(int)i].TempAlarm.ToString());                    //Battery Temp Alarm
-                        WriteElementWithAttribute(textWriter, "v", "i", "13", BatteryData[(int)i].DeepDischarge.ToString());                //Battery Deep Discharge
-                        WriteElementWithAttribute(textWriter, "v", "i", "14", BatteryData[(int)i].FullCharge.ToString());                   //Battery Full Charge
-                        WriteElementWithAttribute(textWriter, "v", "i", "15", BatteryData[(int)i].FullChargeStatus.ToString());             //Battery Charging
+                        WriteElementWithAttribute(textWriter, "v", "i", "8", BatteryData[i].ChargeTempOk.ToString());                  //Battery Temp On
+                        WriteElementWithAttribute(textWriter, "v", "i", "10", BatteryData[i].ChargeTest.ToString());                   //Battery Charge Test
+                        WriteElementWithAttribute(textWriter, "v", "i", "11", BatteryData[i].ChargeCapacity.ToString());               //Battery Charge Level
+                        WriteElementWithAttribute(textWriter, "v", "i", "12", BatteryData[i].TempAlarm.ToString());                    //Battery Temp Alarm
+                        WriteElementWithAttribute(textWriter, "v", "i", "13", BatteryData[i].DeepDischarge.ToString());                //Battery Deep Discharge
+                        WriteElementWithAttribute(textWriter, "v", "i", "14", BatteryData[i].FullCharge.ToString());                   //Battery Full Charge
+                        WriteElementWithAttribute(textWriter, "v", "i", "15", BatteryData[i].FullChargeStatus.ToString());             //Battery Charging
                         WriteElementWithAttribute(textWriter, "v", "i", "16", ACadapterOK.ToString());                                      //AC Adapter
-                        WriteElementWithAttribute(textWriter, "v", "i", "17", BatteryData[(int)i].BatteryCharge.ToString());                //AC Battery Charge Trigger
-                        WriteElementWithAttribute(textWriter, "v", "i", "18", BatteryData[(int)i].DesignCycleCount.ToString());             //Battery Design Cycle Count
-                        WriteElementWithAttribute(textWriter, "v", "i", "19", BatteryData[(int)i].LowVoltageDisable.ToString());            //Battery Low Voltage Disable
-                        WriteElementWithAttribute(textWriter, "v", "i", "20", BatteryData[(int)i].AdaptiveBatteryExtender);                 //Battery Adaptive 
-                        WriteElementWithAttribute(textWriter, "v", "i", "21", BatteryLowTemp[(int)i].ToString());                           //Battery Low Temp
+                        WriteElementWithAttribute(textWriter, "v", "i", "17", BatteryData[i].BatteryCharge.ToString());                //AC Battery Charge Trigger
+                        WriteElementWithAttribute(textWriter, "v", "i", "18", BatteryData[i].DesignCycleCount.ToString());             //Battery Design Cycle Count
+                        WriteElementWithAttribute(textWriter, "v", "i", "19", BatteryData[i].LowVoltageDisable.ToString());            //Battery Low Voltage Disable
+                        WriteElementWithAttribute(textWriter, "v", "i", "20", BatteryData[i].AdaptiveBatteryExtender);                 //Battery Adaptive 
+                        WriteElementWithAttribute(textWriter, "v", "i", "21", BatteryLowTemp[i].ToString());                           //Battery Low Temp
                         // Written as "1" or "0", unlike the other flags, which are written as
                         // "True" or "False".
-                        WriteElementWithAttribute(textWriter, "v", "i", "22", (true == HPBatteryCounterfeit[(int)i] ? "1" : "0"));          //Battery Counterfeit
+                        WriteElementWithAttribute(textWriter, "v", "i", "22", (true == HPBatteryCounterfeit[i] ? "1" : "0"));          //Battery Counterfeit
                         // Recall state is only known for the primary battery (slot 0) and the
                         // secondary battery (slot 1). Every other slot reports "0".
                         if (i == 0)
@@ -279,22 +279,22 @@ namespace BatteryTest
                     textWriter.WriteElementString("ChargeIndex", ChargeIndex.ToString());
                     textWriter.WriteElementString("ChargeLevel", CurrentChargeLevel.ToString());
 
-                    textWriter.WriteElementString("DesignCapacity", BatteryInfo[(int)ChargeIndex].DesignCapacity.ToString());
-                    textWriter.WriteElementString("FullChargeCapacity", BatteryInfo[(int)ChargeIndex].FullChargeCapacity.ToString());
-                    textWriter.WriteElementString("RemainingCapacity", BatteryData[(int)ChargeIndex].RemainingCapacity.ToString());
-                    textWriter.WriteElementString("MaxError", BatteryInfo[(int)ChargeIndex].MaxError.ToString());
-                    textWriter.WriteElementString("CycleCount", BatteryInfo[(int)ChargeIndex].CycleCount.ToString());
-                    textWriter.WriteElementString("Temperature", BatteryInfo[(int)ChargeIndex].Temperature.ToString());
-                    textWriter.WriteElementString("Voltage", BatteryInfo[(int)ChargeIndex].Voltage.ToString());
-                    textWriter.WriteElementString("Current", BatteryInfo[(int)ChargeIndex].Current.ToString());
-                    textWriter.WriteElementString("DesignVoltage", BatteryInfo[(int)ChargeIndex].DesignVoltage.ToString());
-                    textWriter.WriteElementString("CellVoltage1", BatteryInfo[(int)ChargeIndex].CellVoltage1.ToString());
-                    textWriter.WriteElementString("CellVoltage2", BatteryInfo[(int)ChargeIndex].CellVoltage2.ToString());
-                    textWriter.WriteElementString("CellVoltage3", BatteryInfo[(int)ChargeIndex].CellVoltage3.ToString());
-                    textWriter.WriteElementString("CellVoltage4", BatteryInfo[(int)ChargeIndex].CellVoltage4.ToString());
-                    textWriter.WriteElementString("SerialNumber", BatteryData[(int)ChargeIndex].SerialNumber.ToString());
-                    textWriter.WriteElementString("Manufacturer", BatteryData[(int)ChargeIndex].Manufacturer.ToString());
-                    textWriter.WriteElementString("CTLabel", BatteryData[(int)ChargeIndex].CTLabel.ToString());
+                    textWriter.WriteElementString("DesignCapacity", BatteryInfo[ChargeIndex].DesignCapacity.ToString());
+                    textWriter.WriteElementString("FullChargeCapacity", BatteryInfo[ChargeIndex].FullChargeCapacity.ToString());
+                    textWriter.WriteElementString("RemainingCapacity", BatteryData[ChargeIndex].RemainingCapacity.ToString());
+                    textWriter.WriteElementString("MaxError", BatteryInfo[ChargeIndex].MaxError.ToString());
+                    textWriter.WriteElementString("CycleCount", BatteryInfo[ChargeIndex].CycleCount.ToString());
+                    textWriter.WriteElementString("Temperature", BatteryInfo[ChargeIndex].Temperature.ToString());
+                    textWriter.WriteElementString("Voltage", BatteryInfo[ChargeIndex].Voltage.ToString());
+                    textWriter.WriteElementString("Current", BatteryInfo[ChargeIndex].Current.ToString());
+                    textWriter.WriteElementString("DesignVoltage", BatteryInfo[ChargeIndex].DesignVoltage.ToString());
+                    textWriter.WriteElementString("CellVoltage1", BatteryInfo[ChargeIndex].CellVoltage1.ToString());
+                    textWriter.WriteElementString("CellVoltage2", BatteryInfo[ChargeIndex].CellVoltage2.ToString());
+                    textWriter.WriteElementString("CellVoltage3", BatteryInfo[ChargeIndex].CellVoltage3.ToString());
+                    textWriter.WriteElementString("CellVoltage4", BatteryInfo[ChargeIndex].CellVoltage4.ToString());
+                    textWriter.WriteElementString("SerialNumber", BatteryData[ChargeIndex].SerialNumber.ToString());
+                    textWriter.WriteElementString("Manufacturer", BatteryData[ChargeIndex].Manufacturer.ToString());
+                    textWriter.WriteElementString("CTLabel", BatteryData[ChargeIndex].CTLabel.ToString());
 
                     textWriter.WriteEndElement();
                     textWriter.Close();
@@ -418,7 +418,7 @@ namespace BatteryTest
                         SetBatteryChargeState(0, ChargeControl.Normal);
                         SetBatteryChargeState(1, ChargeControl.Normal);
                         SetBatteryChargeState(2, ChargeControl.Normal);
-                        SetBatteryChargeState(99, ChargeControl.Normal);
+                        SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
                     }
                     // Terminate resets the saved state to the initial state with one cycle, so the
                     // next run starts over.
@@ -437,7 +437,7 @@ namespace BatteryTest
                         SetBatteryChargeState(0, ChargeControl.Normal);
                         SetBatteryChargeState(1, ChargeControl.Normal);
                         SetBatteryChargeState(2, ChargeControl.Normal);
-                        SetBatteryChargeState(99, ChargeControl.Normal);
+                        SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
                     }
                     // Pause saves the current state and the cycles remaining, so a later resume
                     // can continue from where the test stopped.

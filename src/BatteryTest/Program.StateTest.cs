@@ -109,9 +109,9 @@ namespace BatteryTest
                 {
                     SetBatteryChargeState(2, ChargeControl.Normal);
                 }
-                // Index 99 is reset along with the numbered batteries, in the same way as in
+                // The AC side is reset along with the numbered batteries, in the same way as in
                 // cleanup.
-                SetBatteryChargeState(99, ChargeControl.Normal);
+                SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
 
                 bool retest;
                 // Batteries are re-read and retested together until none asks for a retest or the
@@ -156,7 +156,7 @@ namespace BatteryTest
                                 BatteryData[j].DesignCycleCount = SysDiagsBatteryGetDesignCycleCount(BatteryData[j].Manufacturer);
 
                                 // Conv/CC/DT
-                                BatteryData[j].TempAlarm = ((BatteryInfo[j].StatusWord & 0x1000) == 0x1000);
+                                BatteryData[j].TempAlarm = ((BatteryInfo[j].StatusWord & BATT_STATUS_OVER_TEMP_ALARM) == BATT_STATUS_OVER_TEMP_ALARM);
 
                                 BatteryData[j].ChargeTempOk = true;
                                 // Charging temperature counts as not OK when the reading is above
@@ -425,12 +425,12 @@ namespace BatteryTest
                                 // for another pass over all batteries.
                                 if ((BatteryData[j].TestResult & 0xF0) != 0)
                                 {
-                                    DebugPrint("Battery Test " + j + " Returned 0x" + Convert.ToString((Int64)BatteryData[j].TestResult, 16).ToUpper() + "(Logic State 0x" +
-                                        Convert.ToString((Int64)BatteryData[j].BatteryIndividualLogicStateResult, 16).ToUpper() +
-                                        ", Charge State 0x" + Convert.ToString((Int64)BatteryData[j].BatteryIndividualChargeStateResult, 16).ToUpper() + "). -- Retrying");
-                                    WriteDebugLogs("Battery Test " + j + " Returned 0x" + Convert.ToString((Int64)BatteryData[j].TestResult, 16).ToUpper() + "(Logic State 0x" +
-                                        Convert.ToString((Int64)BatteryData[j].BatteryIndividualLogicStateResult, 16).ToUpper() +
-                                        ", Charge State 0x" + Convert.ToString((Int64)BatteryData[j].BatteryIndividualChargeStateResult, 16).ToUpper() + "). -- Retrying");
+                                    DebugPrint("Battery Test " + j + " Returned 0x" + Convert.ToString(BatteryData[j].TestResult, 16).ToUpper() + "(Logic State 0x" +
+                                        Convert.ToString(BatteryData[j].BatteryIndividualLogicStateResult, 16).ToUpper() +
+                                        ", Charge State 0x" + Convert.ToString(BatteryData[j].BatteryIndividualChargeStateResult, 16).ToUpper() + "). -- Retrying");
+                                    WriteDebugLogs("Battery Test " + j + " Returned 0x" + Convert.ToString(BatteryData[j].TestResult, 16).ToUpper() + "(Logic State 0x" +
+                                        Convert.ToString(BatteryData[j].BatteryIndividualLogicStateResult, 16).ToUpper() +
+                                        ", Charge State 0x" + Convert.ToString(BatteryData[j].BatteryIndividualChargeStateResult, 16).ToUpper() + "). -- Retrying");
                                     retest = true;  //Repeat test in case of failure (only 4 times max.)
                                 }
                             }
@@ -456,15 +456,15 @@ namespace BatteryTest
                         continue;
                     }
 
-                    DebugPrint("Battery Test " + j + " Returned 0x" + Convert.ToString((Int64)BatteryData[j].TestResult, 16).ToUpper() + "(Logic State 0x" +
-                            Convert.ToString((Int64)BatteryData[j].BatteryIndividualLogicStateResult, 16).ToUpper()
+                    DebugPrint("Battery Test " + j + " Returned 0x" + Convert.ToString(BatteryData[j].TestResult, 16).ToUpper() + "(Logic State 0x" +
+                            Convert.ToString(BatteryData[j].BatteryIndividualLogicStateResult, 16).ToUpper()
                             + ", Charge State 0x" +
-                            Convert.ToString((Int64)BatteryData[j].BatteryIndividualChargeStateResult, 16).ToUpper()
+                            Convert.ToString(BatteryData[j].BatteryIndividualChargeStateResult, 16).ToUpper()
                             + ").");
-                    WriteDebugLogs("Battery Test " + j + " Returned 0x" + Convert.ToString((Int64)BatteryData[j].TestResult, 16).ToUpper() + "(Logic State 0x" +
-                            Convert.ToString((Int64)BatteryData[j].BatteryIndividualLogicStateResult, 16).ToUpper()
+                    WriteDebugLogs("Battery Test " + j + " Returned 0x" + Convert.ToString(BatteryData[j].TestResult, 16).ToUpper() + "(Logic State 0x" +
+                            Convert.ToString(BatteryData[j].BatteryIndividualLogicStateResult, 16).ToUpper()
                             + ", Charge State 0x" +
-                            Convert.ToString((Int64)BatteryData[j].BatteryIndividualChargeStateResult, 16).ToUpper()
+                            Convert.ToString(BatteryData[j].BatteryIndividualChargeStateResult, 16).ToUpper()
                             + ").");
 
                     // Batteries that reached the charge test limit skip the settings printout and
@@ -577,7 +577,7 @@ namespace BatteryTest
                 case 0x91:
                 case 0x92:
                 case 0x93:
-                    HandleTestError("Battery State Test Failed.  Battery 0 - Result 0x" + Convert.ToString((Int64)BatteryData[0].TestResult, 16), BatteryTestErrorCodes.ERROR_STATETEST_FAILURE);
+                    HandleTestError("Battery State Test Failed.  Battery 0 - Result 0x" + Convert.ToString(BatteryData[0].TestResult, 16), BatteryTestErrorCodes.ERROR_STATETEST_FAILURE);
                     return false;
             } // switch ( BatteryData[0].TestResult )
 
@@ -615,7 +615,7 @@ namespace BatteryTest
                 case 0x91:
                 case 0x92:
                 case 0x93:
-                    HandleTestError("Battery State Test Failed.  Battery 1 - Result 0x" + Convert.ToString((Int64)BatteryData[1].TestResult, 16), BatteryTestErrorCodes.ERROR_STATETEST_FAILURE);
+                    HandleTestError("Battery State Test Failed.  Battery 1 - Result 0x" + Convert.ToString(BatteryData[1].TestResult, 16), BatteryTestErrorCodes.ERROR_STATETEST_FAILURE);
                     return false;
             } // switch ( BatteryData[1].TestResult )
 
@@ -645,7 +645,7 @@ namespace BatteryTest
                 case 0x91:
                 case 0x92:
                 case 0x93:
-                    HandleTestError("Battery State Test Failed.  Battery 2 - Result 0x" + Convert.ToString((Int64)BatteryData[2].TestResult, 16), BatteryTestErrorCodes.ERROR_STATETEST_FAILURE);
+                    HandleTestError("Battery State Test Failed.  Battery 2 - Result 0x" + Convert.ToString(BatteryData[2].TestResult, 16), BatteryTestErrorCodes.ERROR_STATETEST_FAILURE);
                     return false;
             } // switch ( BatteryData[2].TestResult )
 
@@ -665,7 +665,7 @@ namespace BatteryTest
                 SetBatteryChargeState(0, ChargeControl.Normal);
                 SetBatteryChargeState(1, ChargeControl.Normal);
                 SetBatteryChargeState(2, ChargeControl.Normal);
-                SetBatteryChargeState(99, ChargeControl.Normal);
+                SetBatteryChargeState(BatteryIndex.PLATFORM, ChargeControl.Normal);
             }
             DebugPrint("Battery Test Killed.  Cleaning Up and Exiting Test");
             DebugPrint("Update Percentage 100");

@@ -73,13 +73,12 @@ namespace BatteryTest
         }
 
         /// <summary>
-        /// Results of the battery reads and charge-state changes. ErrorSuccess and TEST_PASSED
-        /// equal enReturnCode.e_OK; 96 marks a slot with no battery.
+        /// Results of the battery reads. ErrorSuccess equals enReturnCode.e_OK; 96 marks a slot
+        /// with no battery.
         /// </summary>
         private enum ErrorCode
         {
             ErrorSuccess = 0,
-            TEST_PASSED = 0,
             ErrorBatteryNotPresent = 96,
             ErrorBatteryNoInfo = 97,
             ErrorBatteryBusy = 98,
@@ -495,9 +494,9 @@ namespace BatteryTest
                         BatteryStatus[1].Present = false;
                         BatteryStatus[2].Present = false;
 
-                        BatteryStatus[0].TestResult = (uint)0xFF;
-                        BatteryStatus[1].TestResult = (uint)0xFF;
-                        BatteryStatus[2].TestResult = (uint)0xFF;
+                        BatteryStatus[0].TestResult = 0xFF;
+                        BatteryStatus[1].TestResult = 0xFF;
+                        BatteryStatus[2].TestResult = 0xFF;
 
                         // Only indexes below SystemBatterySupport are queried; with three-element
                         // arrays the loop assumes that count is at most 3.
@@ -738,9 +737,9 @@ namespace BatteryTest
                     BatteryStatus[0].Present = false;
                     BatteryStatus[1].Present = false;
                     BatteryStatus[2].Present = false;
-                    BatteryStatus[0].TestResult = (uint)0xFF;
-                    BatteryStatus[1].TestResult = (uint)0xFF;
-                    BatteryStatus[2].TestResult = (uint)0xFF;
+                    BatteryStatus[0].TestResult = 0xFF;
+                    BatteryStatus[1].TestResult = 0xFF;
+                    BatteryStatus[2].TestResult = 0xFF;
 
                     BatteryStatus[0].BattMsgToDisplay = BAT_CHARGE_TEST_HELP_MESSAGE.BAT_CHARGE_TEST_HELP_MSG_UNKNOWN;
                     BatteryStatus[1].BattMsgToDisplay = BAT_CHARGE_TEST_HELP_MESSAGE.BAT_CHARGE_TEST_HELP_MSG_UNKNOWN;
@@ -785,9 +784,9 @@ namespace BatteryTest
                     {
                         // Parse battery values
                         BT.ParseBatteryData(i, BatteryXmlData, BatteryStatus, BatteryInformation);
-                        // A result of 96 skips validation, so that battery stays absent and is not
-                        // counted.
-                        if (BatteryStatus[i].TestResult != 96)
+                        // A battery that is not present skips validation, so it stays absent and is
+                        // not counted.
+                        if (BatteryStatus[i].TestResult != (uint)ErrorCode.ErrorBatteryNotPresent)
                         {
                             // Verify battery design voltage is within a supported range
                             if (((BatteryInformation[i].DesignVoltage >= 12000) &&

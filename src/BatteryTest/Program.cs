@@ -95,71 +95,65 @@ namespace BatteryTest
         /// </summary>
         public void WriteDebugLogs(string Message)
         {
-            // logInit is a local that starts true on every call, so the log path is resolved again
-            // and the directory created again before each write.
-            bool logInit = true;
             string debugLogDir = null;
             if (AccessDenied == true)
             {
                 return;
             }
 
-            if (logInit == true)
+            // The log path is resolved again and the directory created again before each write.
+            try
             {
-                logInit = false;
-                try
+                if (DebugLogDirectory != null)
                 {
-                    if (DebugLogDirectory != null)
-                    {
 
-                        //check if debug log directory specified is actually a file
-                        debugLogDir = DebugLogDirectory;
-                        if (debugLogDir.Length != 0)
+                    //check if debug log directory specified is actually a file
+                    debugLogDir = DebugLogDirectory;
+                    if (debugLogDir.Length != 0)
+                    {
+                        // A value containing ".log" anywhere, in any case, is taken as the
+                        // full log file name and used as it is. Every other value is treated
+                        // as a directory that gets "Debug.log" appended.
+                        if (debugLogDir.ToLower().Contains(".log"))
                         {
-                            // A value containing ".log" anywhere, in any case, is taken as the
-                            // full log file name and used as it is. Every other value is treated
-                            // as a directory that gets "Debug.log" appended.
-                            if (debugLogDir.ToLower().Contains(".log"))
-                            {
-                                DebuglogFileName = DebugLogDirectory;
-                            }
-                            else
-                            {
-                                Directory.CreateDirectory(DebugLogDirectory);
-                                // Substring returns a string, and comparing it with Equals against
-                                // a char is never true. So this condition always holds and "/" is
-                                // appended even when the path already ends in a separator. Windows
-                                // accepts the doubled separator.
-                                if (!(DebugLogDirectory.Substring(DebugLogDirectory.Length - 1, 1).Equals('/')) &&
-                                       !(DebugLogDirectory.Substring(DebugLogDirectory.Length - 1, 1).Equals('\\')))
-                                {
-                                    debugLogDir = debugLogDir + "/";
-                                }
-                                DebuglogFileName = debugLogDir + "Debug.log";
-                            }
+                            DebuglogFileName = DebugLogDirectory;
                         }
                         else
                         {
-
-                            // An empty -debuglog= value falls back to DefaultXMLPath, the same as
-                            // when the option is absent. DefaultXMLPath is concatenated with
-                            // "Debug.log" directly, so it has to end in a separator.
-                            debugLogDir = DefaultXMLPath;
-                            Directory.CreateDirectory(debugLogDir);
+                            Directory.CreateDirectory(DebugLogDirectory);
+                            // Substring returns a string, and comparing it with Equals against
+                            // a char is never true. So this condition always holds and "/" is
+                            // appended even when the path already ends in a separator. Windows
+                            // accepts the doubled separator.
+                            if (!(DebugLogDirectory.Substring(DebugLogDirectory.Length - 1, 1).Equals('/')) &&
+                                   !(DebugLogDirectory.Substring(DebugLogDirectory.Length - 1, 1).Equals('\\')))
+                            {
+                                debugLogDir = debugLogDir + "/";
+                            }
                             DebuglogFileName = debugLogDir + "Debug.log";
                         }
                     }
                     else
                     {
+
+                        // An empty -debuglog= value falls back to DefaultXMLPath, the same as
+                        // when the option is absent. DefaultXMLPath is concatenated with
+                        // "Debug.log" directly, so it has to end in a separator.
                         debugLogDir = DefaultXMLPath;
                         Directory.CreateDirectory(debugLogDir);
                         DebuglogFileName = debugLogDir + "Debug.log";
                     }
                 }
-                catch (Exception e)
+                else
                 {
-                    Console.WriteLine(e.Message);
+                    debugLogDir = DefaultXMLPath;
+                    Directory.CreateDirectory(debugLogDir);
+                    DebuglogFileName = debugLogDir + "Debug.log";
                 }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
             }
 
 
@@ -373,11 +367,11 @@ namespace BatteryTest
                 {
                     // The value is taken from the original argument, so its case is kept. Option
                     // names are matched in lower case only.
-                    BatteryXMLDirectory = arg.ToString(CultureInfo.InvariantCulture).Substring(5);
+                    BatteryXMLDirectory = arg.Substring(5);
                 }
                 if (arg.ToLower().StartsWith("-debuglog="))
                 {
-                    DebugLogDirectory = arg.ToString(CultureInfo.InvariantCulture).Substring(10);
+                    DebugLogDirectory = arg.Substring(10);
                 }
                 if (arg.ToLower().StartsWith("-batteryindex="))
                 {

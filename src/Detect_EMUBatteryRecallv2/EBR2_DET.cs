@@ -37,7 +37,7 @@ namespace Detect_EMUBatteryRecallv2
                     this.isSysIdOk = true;
                 }
 
-                if (this.isSysIdOk.ToString().ToLower().Equals("true"))
+                if (this.isSysIdOk)
                 {
                     this.BT.WriteDebugLogs("This SysId is : " + this.sysId + " . Excepted a True, got " + this.isSysIdOk.ToString());
                 }
