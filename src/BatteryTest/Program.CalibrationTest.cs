@@ -12,12 +12,12 @@ namespace BatteryTest
         {
             const uint DefaultStatusNotification = 20;
             uint CurrentBatteryCapacity = 0;
-            uint InitialBatteryCapacity = 0;
+            uint PreviousBatteryCapacity = 0;
             bool PerformType2Calibration = false;
             bool PerformType3Calibration = false;
             bool PerformType4Calibration = false;
             uint StatusNotification = DefaultStatusNotification;
-            uint IdleBattery = 0;
+            uint IdleTicks = 0;
             string SystemID;
 
             if (ACPowerOn != true) // Must have AC Power for this test, else error.
@@ -120,7 +120,7 @@ namespace BatteryTest
                     HandleTestError("Failed Setting Battery to Forced Charge.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_FORCED_CHARGE_FAILURE);
                     goto ErrorExit;
                 }
-                InitialBatteryCapacity = CurrentBatteryCapacity;
+                PreviousBatteryCapacity = CurrentBatteryCapacity;
                 DateTime dt = DateTime.Now;
 
                 DebugPrint("Calibration Test: Charging Battery to UpperChargeValue.");
@@ -164,12 +164,12 @@ namespace BatteryTest
                     // The timeout fires once capacity has not changed for the timeout. The elapsed
                     // time is measured from the moment forced charge began or the reading last
                     // changed.
-                    if (CurrentBatteryCapacity == InitialBatteryCapacity)
+                    if (CurrentBatteryCapacity == PreviousBatteryCapacity)
                     {
                         TimeSpan ts = DateTime.Now - dt;
                         if (ts.TotalSeconds > CalibrationTest_ChargeTimeout)
                         {
-                            if (CurrentBatteryCapacity == InitialBatteryCapacity)
+                            if (CurrentBatteryCapacity == PreviousBatteryCapacity)
                             {
                                 HandleTestError("Battery Calibration Charge Timeout.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_CHARGE_TIMEOUT);
                                 goto ErrorExit;
@@ -178,7 +178,7 @@ namespace BatteryTest
                     }
                     else
                     {
-                        InitialBatteryCapacity = CurrentBatteryCapacity;
+                        PreviousBatteryCapacity = CurrentBatteryCapacity;
                         dt = DateTime.Now;
                     }
 
@@ -230,14 +230,14 @@ namespace BatteryTest
                 // 900 ticks of 10 seconds each make 9000 seconds, which is 2.5 hours. A key press
                 // skips that tick's sleep but still counts the tick, so any key other than Escape
                 // shortens the wait.
-                while (IdleBattery < 900) // Wait 2.5 Hours
+                while (IdleTicks < 900) // Wait 2.5 Hours
                 {
-                    if (IdleBattery % 10 == 0)
+                    if (IdleTicks % 10 == 0)
                     {
                         // Progress is logged only on every tenth tick. It runs from
                         // StatusNotification up to just under 2*StatusNotification. For example,
-                        // with N = 50 and IdleBattery = 450, this gives 25 + 50 = 75.
-                        int StatusPercentage = (int)((IdleBattery * StatusNotification) / 900) + (int)StatusNotification;
+                        // with N = 50 and IdleTicks = 450, this gives 25 + 50 = 75.
+                        int StatusPercentage = (int)((IdleTicks * StatusNotification) / 900) + (int)StatusNotification;
                         DebugPrint("Update Percentage : " + StatusPercentage.ToString());
                         WriteDebugLogs("Update Percentage : " + StatusPercentage.ToString());
                     }
@@ -254,7 +254,7 @@ namespace BatteryTest
                     {
                         Thread.Sleep(10 * 1000);
                     }
-                    IdleBattery++;
+                    IdleTicks++;
                 }
             }
             else
@@ -355,7 +355,7 @@ namespace BatteryTest
                             HandleTestError("Failed Setting Battery to Forced Charge.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_FORCED_CHARGE_FAILURE);
                             goto ErrorExit;
                         }
-                        InitialBatteryCapacity = CurrentBatteryCapacity;
+                        PreviousBatteryCapacity = CurrentBatteryCapacity;
                         DateTime dt = DateTime.Now;
 
                         DebugPrint("Calibration Test: Charging Battery to UpperChargeValue.");
@@ -403,12 +403,12 @@ namespace BatteryTest
                             
                             // This uses the same rule as the first charge loop: the timeout
                             // applies once capacity has not changed for the timeout.
-                            if (CurrentBatteryCapacity == InitialBatteryCapacity)
+                            if (CurrentBatteryCapacity == PreviousBatteryCapacity)
                             {
                                 TimeSpan ts = DateTime.Now - dt;
                                 if (ts.TotalSeconds > CalibrationTest_ChargeTimeout)
                                 {
-                                    if (CurrentBatteryCapacity == InitialBatteryCapacity)
+                                    if (CurrentBatteryCapacity == PreviousBatteryCapacity)
                                     {
                                         HandleTestError("Battery Charge Timeout.", BatteryTestErrorCodes.ERROR_CALIBRATIONTEST_CHARGE_TIMEOUT);
                                         goto ErrorExit;
@@ -417,7 +417,7 @@ namespace BatteryTest
                             }
                             else
                             {
-                                InitialBatteryCapacity = CurrentBatteryCapacity;
+                                PreviousBatteryCapacity = CurrentBatteryCapacity;
                                 dt = DateTime.Now;
                             }
                         }

@@ -16,7 +16,7 @@ namespace BatteryTest
         {
             UInt32 temp32Buffer;
             UInt32 CycleCount = 0;
-            UInt32 PercentComplete = 0;
+            UInt32 ChargeLevel = 0;
             object objectBuffer;
             DateTime LastTime;
             bool CurrentStateComplete = false;
@@ -164,8 +164,8 @@ namespace BatteryTest
                 // Progress is only recalculated on resume. A fresh start computes it inside the
                 // initial state.
                 GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
-                ChargeTest_PercentTotal = CalculatePercentageCount(CurrentState, PercentComplete, CycleCount);
+                ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                ChargeTest_PercentTotal = CalculatePercentageCount(CurrentState, ChargeLevel, CycleCount);
             }
 
             //Begin test loop
@@ -189,13 +189,13 @@ namespace BatteryTest
                         }
 
                         GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                        PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                        ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
                         // One log entry is written for each state entry, on top of the periodic
                         // entries inside the polling loops.
-                        GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
+                        GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, ChargeLevel);
 
                         //Is the battery already charged?
-                        if (PercentComplete >= ChargeTest_UpperChargeLevel)
+                        if (ChargeLevel >= ChargeTest_UpperChargeLevel)
                         {
                             //change charge state to discharging state
                             CurrentState = ChargeTestStates.DischargingState;
@@ -215,9 +215,9 @@ namespace BatteryTest
                             WriteRegistryKey("HPBatteryTest", "CycleCount", CycleCount);
 
                             //calculate the percentage complete
-                            ChargeTest_PercentTotal = CalculatePercentageCount(CurrentState, PercentComplete, CycleCount);
+                            ChargeTest_PercentTotal = CalculatePercentageCount(CurrentState, ChargeLevel, CycleCount);
                         }
-                        else if (PercentComplete < ChargeTest_FullChargeReset)
+                        else if (ChargeLevel < ChargeTest_FullChargeReset)
                         {
                             //change charge state to charging state
                             CurrentState = ChargeTestStates.ChargingState;
@@ -226,12 +226,12 @@ namespace BatteryTest
                             WriteRegistryKey("HPBatteryTest", "State", Convert.ToUInt32(CurrentState));
 
                             //calculate the percentage complete
-                            ChargeTest_PercentTotal = CalculatePercentageCount(CurrentState, PercentComplete, CycleCount);
+                            ChargeTest_PercentTotal = CalculatePercentageCount(CurrentState, ChargeLevel, CycleCount);
                         }
                         else //if battery charge is greater than the LowerChargeLevel, but not greater than UpperChargeLevel
                         {
                             //calculate the percentage complete
-                            ChargeTest_PercentTotal = CalculatePercentageCount(CurrentState, PercentComplete, CycleCount);
+                            ChargeTest_PercentTotal = CalculatePercentageCount(CurrentState, ChargeLevel, CycleCount);
                             
                             // The middle band, from FullChargeReset up to UpperChargeLevel, is
                             // first drained to FullChargeReset and then charged. No cycle is
@@ -249,7 +249,7 @@ namespace BatteryTest
                             WriteDebugLogs("Initial State: Discharging Battery to FullChargeReset.");
 
                             //Keep Discharging Battery until charge is below FullChargeReset. Turn off AC Power to Discharge
-                            while (PercentComplete > ChargeTest_FullChargeReset)
+                            while (ChargeLevel > ChargeTest_FullChargeReset)
                             {
                                 //Force Discharging
                                 if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
@@ -274,15 +274,15 @@ namespace BatteryTest
                                 System.Threading.Thread.Sleep(10000);	//Delay 10000ms
                                 temp32Buffer++;
                                 GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                                PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                                ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
                                 
-                                UpdatePercentageComplete(CurrentState, PercentComplete, CycleCount);
+                                UpdatePercentageComplete(CurrentState, ChargeLevel, CycleCount);
 
                                 // Periodic logging counts polls, not time. The counter is reset
                                 // after each entry.
                                 if (temp32Buffer >= ChargeTest_LogFrequency)
                                 {
-                                    GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
+                                    GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, ChargeLevel);
                                     temp32Buffer = 0;   //clear counter
                                 }
                             }
@@ -301,8 +301,8 @@ namespace BatteryTest
                         WriteDebugLogs("ChargeTest - Discharge State.");
 
                         GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                        PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
-                        GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
+                        ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                        GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, ChargeLevel);
 
                         // While cycles remain, the battery is drained to LowerChargeLevel and
                         // charged again. At zero, it is drained to the park level and parked
@@ -321,7 +321,7 @@ namespace BatteryTest
                             WriteDebugLogs("Discharge State: Discharging Battery to LowerChargeLevel.");
 
                             //Keep Discharging Battery until charge is below LowerChargeLevel
-                            while (PercentComplete > ChargeTest_LowerChargeLevel)
+                            while (ChargeLevel > ChargeTest_LowerChargeLevel)
                             {
                                 //Force Discharging
                                 if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
@@ -344,13 +344,13 @@ namespace BatteryTest
                                 System.Threading.Thread.Sleep(10000);	//Delay 10000ms
                                 temp32Buffer++;
                                 GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                                PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                                ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
                                 
-                                UpdatePercentageComplete(CurrentState, PercentComplete, CycleCount);
+                                UpdatePercentageComplete(CurrentState, ChargeLevel, CycleCount);
 
                                 if (temp32Buffer >= ChargeTest_LogFrequency)
                                 {
-                                    GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
+                                    GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, ChargeLevel);
                                     temp32Buffer = 0;   //clear counter
                                 }
                             }
@@ -375,7 +375,7 @@ namespace BatteryTest
                             WriteDebugLogs("Discharge State: Discharging Battery to UpperParkValue.");
 
                             //Keep Discharging until its less than UpperParkValue
-                            while (PercentComplete > ChargeTest_UpperParkValue)
+                            while (ChargeLevel > ChargeTest_UpperParkValue)
                             {
                                 //Force Discharging
                                 if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedDischarge) != enReturnCode.e_OK)
@@ -398,13 +398,13 @@ namespace BatteryTest
                                 System.Threading.Thread.Sleep(10000);	//Delay 10000ms
                                 temp32Buffer++;
                                 GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                                PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                                ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
                                 
-                                UpdatePercentageComplete(CurrentState, PercentComplete, CycleCount);
+                                UpdatePercentageComplete(CurrentState, ChargeLevel, CycleCount);
 
                                 if (temp32Buffer >= ChargeTest_LogFrequency)
                                 {
-                                    GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
+                                    GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, ChargeLevel);
                                     temp32Buffer = 0;   //clear counter
                                 }
                             }
@@ -423,8 +423,8 @@ namespace BatteryTest
                         WriteDebugLogs("ChargeTest - Charge State.");
 
                         GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                        PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
-                        GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
+                        ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                        GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, ChargeLevel);
 
                         //Force Charging
                         if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedCharge) != enReturnCode.e_OK)
@@ -435,14 +435,14 @@ namespace BatteryTest
 
                         // The stall timer starts from this reading. Any change in the percent, up
                         // or down, restarts it.
-                        UInt32 PreviousCapacity = PercentComplete;  //Init with current charge value
+                        UInt32 PreviousCapacity = ChargeLevel;  //Init with current charge value
                         LastTime = DateTime.Now;    //Init with current time
                         temp32Buffer = 0;           //LogCycle counter.
                         DebugPrint("Charge State: Charging Battery to UpperChargeValue.");
                         WriteDebugLogs("Charge State: Charging Battery to UpperChargeValue.");
 
                         //Keep Charging Battery until charge reaches UpperChargeLevel
-                        while (PercentComplete < ChargeTest_UpperChargeLevel)
+                        while (ChargeLevel < ChargeTest_UpperChargeLevel)
                         {
                             //Force Charging. OEM AC adapters require this every 10 seconds or it ends up in Normal Mode.
                             if (SetBatteryChargeState(ChargeIndex, ChargeControl.ForcedCharge) != enReturnCode.e_OK)
@@ -465,23 +465,23 @@ namespace BatteryTest
                             System.Threading.Thread.Sleep(10000);	//Delay 10000ms
                             temp32Buffer++;
                             GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                            PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                            ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
                             
-                            UpdatePercentageComplete(CurrentState, PercentComplete, CycleCount);
+                            UpdatePercentageComplete(CurrentState, ChargeLevel, CycleCount);
 
                             if (temp32Buffer >= ChargeTest_LogFrequency)
                             {
-                                GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
+                                GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, ChargeLevel);
                                 temp32Buffer = 0;
                             }
 
                             //Charge has not increased for ChargeTimeout value seconds. Fail the test.
-                            if (PercentComplete == PreviousCapacity)
+                            if (ChargeLevel == PreviousCapacity)
                             {
                                 // ChargeTimeout is in seconds. It is only checked once per poll,
                                 // so the real limit rounds up to the next 10 s step. A stall
                                 // leaves the battery in forced charge when the method returns.
-                                if ((DateTime.Now - LastTime).TotalSeconds > ChargeTest_ChargeTimeout && PercentComplete == PreviousCapacity) //Charge has stopped increasing
+                                if ((DateTime.Now - LastTime).TotalSeconds > ChargeTest_ChargeTimeout && ChargeLevel == PreviousCapacity) //Charge has stopped increasing
                                 {
                                     HandleTestError("Battery Charge Timeout.", BatteryTestErrorCodes.ERROR_CHARGETEST_CHARGE_TIMEOUT);
                                     return (false);
@@ -492,7 +492,7 @@ namespace BatteryTest
                                 // Any change in the reading resets the stall timer, so slow but
                                 // steady progress never times out.
                                 LastTime = DateTime.Now;
-                                PreviousCapacity = PercentComplete;
+                                PreviousCapacity = ChargeLevel;
                             }
                         }
 
@@ -519,8 +519,8 @@ namespace BatteryTest
                         WriteDebugLogs("ChargeTest - Park State.");
 
                         GetBatteryTestData(ChargeIndex, BatteryXmlData, BatteryData, BatteryInfo);
-                        PercentComplete = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
-                        GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, PercentComplete);
+                        ChargeLevel = GetBatteryCapacity(ChargeIndex, BatteryData, BatteryInfo);
+                        GenerateBatteryChargeLog(ChargeIndex, BatteryData, BatteryInfo, CurrentState, ChargeLevel);
 
                         //Set Battery to Normal Operation
                         if (SetBatteryChargeState(ChargeIndex, ChargeControl.Normal) != enReturnCode.e_OK)

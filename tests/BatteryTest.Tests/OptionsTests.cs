@@ -8,7 +8,7 @@ namespace BatteryTest.Tests
     public class OptionsTests
     {
         [Fact]
-        public void OptionsFillWhatTheJobsRead()
+        public void OptionsFillWhatTheTestsRead()
         {
             using (Driver driver = new Driver())
             {
